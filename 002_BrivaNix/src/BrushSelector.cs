@@ -388,10 +388,10 @@ namespace BrivaNix
             float gly = -1.0f + (screenH - y) / screenH * 2.0f;
 
             //normalized device space -> view space using the inverse projection matrix
-            Vector3 vNearPoint = Vector3.Transform(new Vector3(glx, gly, 0f), _glInvPMatrix);
+            Vector3 vNearPoint = Vector3.TransformPosition(new Vector3(glx, gly, 0f), _glInvPMatrix);
 
             //view space -> world space using the inverse view matrix
-            Vector3 rayDirection = Vector3.Transform(vNearPoint, _glInvVMatrix);
+            Vector3 rayDirection = Vector3.TransformPosition(vNearPoint, _glInvVMatrix);
             // The near-plane point in world space minus the camera position gives the ray
             // direction through the cursor.
             rayDirection -= _glCameraPosition;

@@ -19,6 +19,10 @@ namespace BrivaNix
 
         private bool disposed = false;
 
+        internal CommandResult(IntPtr result) : base(result)
+        {
+        }
+
         /// <summary>
         /// Native GetCode, called by CommandManager.
         /// </summary>

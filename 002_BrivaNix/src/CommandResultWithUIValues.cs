@@ -25,6 +25,10 @@ namespace BrivaNix
 
         #endregion
 
+        internal CommandResultWithUIValues(IntPtr result) : base(result)
+        {
+        }
+
         #region Properties
         public float AutoClean
         {

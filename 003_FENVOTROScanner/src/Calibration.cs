@@ -328,10 +328,10 @@ namespace FENVOTRO.Scanner
             // The camera position, forward vector and up vector are all turned by the same bed
             // angle. This keeps the three vectors consistent with each other.
             Matrix4 bedRotMatrix = Matrix4.CreateFromAxisAngle( bedRight, (float)bedRotation.Radians );
-            pos = Vector3.Transform( pos, bedRotMatrix );
+            pos = Vector3.TransformPosition( pos, bedRotMatrix );
 
-            rot = Vector3.Transform( rot, bedRotMatrix );
-            rot2 = Vector3.Transform( rot2, bedRotMatrix );
+            rot = Vector3.TransformPosition( rot, bedRotMatrix );
+            rot2 = Vector3.TransformPosition( rot2, bedRotMatrix );
 
             // Acos expects a dot product within [-1, 1], and reads it as the cosine of the angle
             // only when bedRight is unit length. If BedNormal is not normalized, the dot product
@@ -341,9 +341,9 @@ namespace FENVOTRO.Scanner
             Matrix4 alignBedWithYAxes = Matrix4.CreateFromAxisAngle( Vector3.Cross( bedRight, Vector3.UnitY ), angleToYAxis );
 
             // The bed axis is then rotated onto +Y, so every image shares a bed-aligned frame.
-            pos = Vector3.Transform( pos, alignBedWithYAxes );
-            rot = Vector3.Transform( rot, alignBedWithYAxes );
-            rot2 = Vector3.Transform( rot2, alignBedWithYAxes );
+            pos = Vector3.TransformPosition( pos, alignBedWithYAxes );
+            rot = Vector3.TransformPosition( rot, alignBedWithYAxes );
+            rot2 = Vector3.TransformPosition( rot2, alignBedWithYAxes );
 
             return new ImageWithCameraInfo( pixels, width, height, pos, rot, rot2, Fx, Fy, Cx, Cy, K1, K2, P1, P2, K3, K4, K5, K6 );
         }

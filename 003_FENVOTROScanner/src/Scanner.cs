@@ -21,8 +21,8 @@ namespace FENVOTRO.Scanner
         public const int BedRampUpMilliseconds = 500;
         public const double BedDegreesPerSecond = 6;
         public const double BedRevolutionsPerSecond = 1.0 / 60.0;
-        public static readonly Angle BedRampUpGap = Angle.Deg(5);
-        public static readonly Angle BedMoveMin = Angle.Deg(0.125);
+        public static readonly Angle BedRampUpGap = Angle.FromDegrees(5);
+        public static readonly Angle BedMoveMin = Angle.FromDegrees(0.125);
 
         public const double HeadMillimetersPerSecond = 10.0;
 
@@ -39,14 +39,14 @@ namespace FENVOTRO.Scanner
 
         public static readonly Version MinFirmwareVersion = new Version(2, 0, 0);
 
-        public static readonly Angle MaxBacklash = Angle.Deg(1);
+        public static readonly Angle MaxBacklash = Angle.FromDegrees(1);
         public static readonly Angle BacklashCompensation = 2.0 * MaxBacklash;
 
         public const string HandshakeString = "3C|40";
 
         private SemaphoreQueue availCmds = new SemaphoreQueue(1, 1);
         private readonly object portLock = new object();
-        private Angle bedPosition = Angle.Deg(double.NaN);
+        private Angle bedPosition = Angle.FromDegrees(double.NaN);
         private Calibration currentCalibration = new Calibration();
         private ResponseHandler receivedCMD;
         private int backlashMitigated = 0;
@@ -692,14 +692,14 @@ namespace FENVOTRO.Scanner
 
             float fromYToBedAngle = (float)Math.Acos(Vector3.Dot(bedNormal, Vector3.UnitY));
             Matrix4 fromBedToYMat = Matrix4.CreateFromAxisAngle(Vector3.Cross(bedNormal, Vector3.UnitY), fromYToBedAngle);
-            Vector3 tBedOrigin = Vector3.Transform(bedOrigin, fromBedToYMat);
+            Vector3 tBedOrigin = Vector3.TransformPosition(bedOrigin, fromBedToYMat);
 
             Matrix4 bedRotationMat = Matrix4.CreateFromAxisAngle(bedNormal, (float)bedPos.Radians);
             pos -= bedOrigin;
-            pos = Vector3.Transform(pos, bedRotationMat);
+            pos = Vector3.TransformPosition(pos, bedRotationMat);
             pos += bedOrigin;
 
-            pos = Vector3.Transform(pos, fromBedToYMat);
+            pos = Vector3.TransformPosition(pos, fromBedToYMat);
             pos -= tBedOrigin;
 
             return pos;
@@ -1062,7 +1062,7 @@ namespace FENVOTRO.Scanner
             }
 
             Angle startAngle = this.bedPosition;
-            Angle delta = Angle.Deg(Math.Round(movement.Degrees, MovementCommandPrecision));
+            Angle delta = Angle.FromDegrees(Math.Round(movement.Degrees, MovementCommandPrecision));
 
             // A move in the same direction as the last loaded direction goes straight. Progress
             // lines (T:/B:) scale the fraction p0 from 0 to 1 into bedPosition while the move

@@ -58,7 +58,7 @@ namespace FENVOTRO.Scanner
             }
             catch (SemaphoreFullException ex)
             {
-                LogLevel l = LogLevel.ERROR;
+                LogLevel l = LogLevel.Error;
                 Logger.LogAndReport(ex, l);
             }
         }

@@ -5,8 +5,8 @@ namespace FENVOTRO.Util
         /// <summary>
         /// Numeric values are fixed explicitly, so stored values keep their meaning.
         /// </summary>
-        Neither = 0,
-        Laser1 = 1,
-        Laser2 = 2,
+        None = 0,
+        Bottom = 1,
+        Top = 2,
     }
 }

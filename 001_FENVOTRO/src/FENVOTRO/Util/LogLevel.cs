@@ -6,7 +6,7 @@ namespace FENVOTRO.Util
         /// Order is not severity order: Debug sits between Error and Fatal.
         /// </summary>
         Info = 0,
-        Warn = 1,
+        Warning = 1,
         Error = 2,
         Debug = 3,
         Fatal = 4,
