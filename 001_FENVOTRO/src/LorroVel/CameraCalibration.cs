@@ -84,7 +84,7 @@ namespace LorroVel
 
             // Image size is fixed at 1280x960 here regardless of the input frames.
             double reprojectionError = calibrateCamera(
-                numImagePairs, modelPointsMem.Handle, cornersMem.Handle, 1280, 960, intrinsic.Handle, distortion.Handle, rvecsMem.Handle, tvecsMem.Handle);
+                numImagePairs, cornersMem.Handle, modelPointsMem.Handle, 1280, 960, intrinsic.Handle, distortion.Handle, rvecsMem.Handle, tvecsMem.Handle);
 
             //retrieve the parameters from the unmanaged code
             double* intp = (double*)intrinsic.Handle.ToPointer();
@@ -100,7 +100,7 @@ namespace LorroVel
             intrMat.Zero();
             distMat.Zero();
             // intp[0..3] fill fx, fy, cx and cy of the 3x3 camera matrix.
-            intrMat[0, 0] = (float)intp[0]; intrMat[1, 1] = (float)intp[1]; intrMat[0, 2] = (float)intp[2]; intrMat[1, 2] = (float)intp[3];
+            intrMat[0, 0] = (float)intp[0]; intrMat[1, 1] = (float)intp[1]; intrMat[0, 2] = (float)intp[2]; intrMat[1, 2] = (float)intp[3]; intrMat[2, 2] = 1;
             for (j = 0; j < 8; j++)
             {
                 distMat[j] = (float)distp[j];
