@@ -1,7 +1,11 @@
 // Stand-in for System.Management (WMI is a Windows host, and Mono's assembly throws
-// NotImplementedException): the driver query that UsbDriverDetection runs.
+// NotImplementedException): the driver query that UsbDriverDetection runs. Get() returns the
+// driver records of the text file named by FENVOTRO_DRIVER_RECORDS, whatever the query: one
+// "Property=Value" line a property (DeviceName, ClassGuid, Manufacturer, InfName, VersionDate),
+// records parted by a blank line. No setting or no file gives no records.
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 
 namespace System.Management
 {
@@ -40,7 +44,29 @@ namespace System.Management
 
         public ManagementObjectCollection Get()
         {
-            return new ManagementObjectCollection(new List<ManagementObject>());
+            var records = new List<ManagementObject>();
+            string file = Environment.GetEnvironmentVariable("FENVOTRO_DRIVER_RECORDS");
+            if (string.IsNullOrEmpty(file) || !File.Exists(file))
+            {
+                return new ManagementObjectCollection(records);
+            }
+            ManagementObject record = null;
+            foreach (string line in File.ReadAllLines(file))
+            {
+                int equals = line.IndexOf('=');
+                if (equals < 0)
+                {
+                    record = null;
+                    continue;
+                }
+                if (record == null)
+                {
+                    record = new ManagementObject();
+                    records.Add(record);
+                }
+                record[line.Substring(0, equals).Trim()] = line.Substring(equals + 1).Trim();
+            }
+            return new ManagementObjectCollection(records);
         }
     }
 }
