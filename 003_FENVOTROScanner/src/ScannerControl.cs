@@ -146,7 +146,7 @@ namespace FENVOTRO.Scanner
                     DateTime driverVersion = new DateTime(int.Parse(usb["VersionDate"].ToString().Substring(0,4)), int.Parse(usb["VersionDate"].ToString().Substring(4,2)), int.Parse(usb["VersionDate"].ToString().Substring(6,2)));
                     if(versionNumber.Equals("oem3.inf"))
                     {
-                        if (manufacturer.Substring(0,2).Equals("oem") && driverVersion.Year == 2012)
+                        if (manufacturer.Substring(0,3).Equals("oem") && driverVersion.Year == 2012)
                         {
                             string msg = String.Format("\nDriver Selected: {0}, {1}, installed {2}.", versionNumber, manufacturer, driverVersion.ToShortDateString());
                             Logger.Log(msg);
