@@ -100,7 +100,6 @@ namespace bevel
 {
 struct LaserRemover
 {
-    int width = 0, height = 0, frameCount = 0;
     std::vector<int32_t> textureIndices;
     const Mesh* mesh = nullptr;
     const CameraPath* path = nullptr;
@@ -236,10 +235,8 @@ BEVEL_API LaserRemover* LaserRemover_Create()
 BEVEL_API void LaserRemover_Initialize(LaserRemover* remover, int32_t frameWidth, int32_t frameHeight, int32_t frameCount,
     const int32_t* textureIndices, int32_t count, const Mesh* mesh, const CameraPath* path)
 {
+    // The frames' size comes with each frame; the output size from the constants.
     *remover = LaserRemover();
-    remover->width = frameWidth;
-    remover->height = frameHeight;
-    remover->frameCount = frameCount;
     remover->textureIndices.assign(textureIndices, textureIndices + count);
     remover->mesh = mesh;
     remover->path = path;
