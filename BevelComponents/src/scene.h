@@ -94,6 +94,8 @@ struct AcquiredImage
     int height = 0;
     std::vector<uint8_t> pixels;
     std::array<float, 21> camera{};
+    // The image's file in the project folder; empty until the project is saved.
+    std::string fileName;
 };
 
 // Calls each subscribed callback with the property that a change names. A callback may
@@ -116,6 +118,10 @@ using Transform = std::array<float, 16>;
 Transform IdentityTransform();
 // Applies a transform to a position (w = 1).
 void TransformPoint(const Transform& t, float in[3], float out[3]);
+// Applies the rotation part of a transform to a direction (w = 0).
+void TransformNormal(const Transform& t, float in[3], float out[3]);
+
+class SceneGraph;
 
 class Graphic
 {
@@ -128,6 +134,16 @@ public:
     Transform transform = IdentityTransform();
     GraphicObserver observer;
     void Notify(ObservableProperty property) { observer.Notify(property); }
+    // The scene that the graphic was added to, and its PLY file in the project folder (empty
+    // until the project is saved).
+    SceneGraph* scene = nullptr;
+    std::string fileName;
+    // Records the transform from here to TransformChangeStop as one undoable change, notified
+    // with TransformMat.
+    void TransformChangeStart();
+    void TransformChangeStop();
+    bool transformChanging = false;
+    Transform transformBefore{};
 
 protected:
     Graphic();
@@ -139,6 +155,9 @@ public:
     std::vector<Point> points;
     std::vector<PointStatus> statuses;
     std::vector<AcquiredImage> images;
+    // Sets the status of the given points (indices out of range are skipped). With canUndo it is
+    // one undoable command of its own and is notified; without it only the statuses change.
+    void UpdatePointStatus(const int32_t* indices, int count, PointStatus status, bool canUndo);
 };
 
 class Mesh : public Graphic
@@ -169,7 +188,18 @@ public:
     PointCloud* FindCloud(uint64_t uid);
     // name itself when no graphic has it, else name with the first free number appended.
     std::u16string UniqueName(const std::u16string& name);
+    // Takes the graphic out of the scene. With canUndo the delete is one command and undo puts it
+    // back; without, the graphic is destroyed. Both notify Deletion.
+    void RemoveGraphic(Graphic* graphic, bool canUndo);
+    // ThumbnailWidth * ThumbnailHeight pixels of 32 bits (B, G, R, A); empty until one is set.
+    std::vector<uint8_t> thumbnail;
 };
+
+constexpr int ThumbnailWidth = 256;
+constexpr int ThumbnailHeight = 256;
+
+// A name that a graphic may take: not blank, no control characters, none of \ / : * ? " < > |.
+bool IsNameValid(const std::u16string& name);
 
 // Marks the loaded project as changed since its last save.
 void MarkProjectChanged();
@@ -186,7 +216,8 @@ public:
     bool Cancelled() const { return cancelled; }
     // Reports progress (0 to 1) to the verbose callback, if one is registered.
     void Progress(float value, const std::string& message);
-    using ProgressCallback = void (*)(float value, const char16_t* message);
+    // The managed delegate takes the message as a string without CharSet, so it is UTF-8.
+    using ProgressCallback = void (*)(float value, const char* message);
     void SetProgressCallback(ProgressCallback callback) { progressCallback = callback; }
 
 private:
@@ -210,10 +241,16 @@ public:
     // The slider values (auto clean, crop top, crop bottom, crop radius) that the UI shows after
     // an undo (the values before the change) or a redo (the values after); false when none.
     virtual bool UIValues(bool afterUndo, std::array<float, 4>& values) const { return false; }
+    // Whether undo or redo would touch this graphic.
+    virtual bool Uses(const Graphic* graphic) const { return false; }
 };
 
 // Puts an already applied command on the undo stack and clears the redo side.
 void PushCommand(std::unique_ptr<Command> command);
+// Empties both sides of the stack (a scene is going away).
+void ClearCommands();
+// Drops the commands that touch a graphic that is being destroyed.
+void DropCommandsUsing(const Graphic* graphic);
 
 // Point statuses of some clouds before and after a change; undo and redo put them back.
 struct StatusChange
@@ -232,6 +269,7 @@ public:
     void Undo() override;
     void Redo() override;
     bool UIValues(bool afterUndo, std::array<float, 4>& values) const override;
+    bool Uses(const Graphic* graphic) const override;
 
 private:
     std::vector<StatusChange> changes;
