@@ -62,11 +62,12 @@ WorldPoints CollectVisiblePoints(SceneGraph& scene, const PointCloud* skip)
     return out;
 }
 
-cv::Point3f TransformDirection(const Transform& t, const cv::Point3f& d)
+cv::Point3f TransformDirection(const Transform& t, const cv::Point3f& direction)
 {
-    cv::Point3f r(t[0] * d.x + t[4] * d.y + t[8] * d.z,
-        t[1] * d.x + t[5] * d.y + t[9] * d.z,
-        t[2] * d.x + t[6] * d.y + t[10] * d.z);
+    float in[3] = {direction.x, direction.y, direction.z};
+    float out[3];
+    TransformNormal(t, in, out);
+    cv::Point3f r(out[0], out[1], out[2]);
     float length = std::sqrt(r.dot(r));
     return length > 0 ? r * (1.0f / length) : r;
 }

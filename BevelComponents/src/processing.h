@@ -67,7 +67,3 @@ struct BlendResult
 bool BlendTexture(const std::vector<cv::Point3f>& vertices, const std::vector<std::array<int32_t, 3>>& faces,
     const std::vector<BlendCamera>& cameras, int maxWidth, int maxHeight, const std::function<bool()>& cancelled,
     BlendResult& result);
-
-// Gives the mesh one UV a vertex from six floats a face: a vertex whose face corners differ in UV
-// is split into one vertex a UV.
-void SetFaceCornerUVs(Mesh& mesh, const float* uvs, int faceCount);

@@ -12,7 +12,9 @@
 #include <limits>
 #include <map>
 #include <numeric>
-#include <tuple>
+
+// The scene's: one UV a vertex from six floats a face, splitting vertices whose corners differ.
+BEVEL_API void Mesh_UpdateUVs(Mesh* mesh, const float* uvs, int32_t faceCount);
 
 namespace
 {
@@ -408,33 +410,6 @@ bool BlendTexture(const std::vector<cv::Point3f>& vertices, const std::vector<st
     return !cancelled();
 }
 
-void SetFaceCornerUVs(Mesh& mesh, const float* uvs, int faceCount)
-{
-    std::map<std::tuple<int32_t, float, float>, int32_t> corners;
-    std::vector<Point> vertices;
-    std::vector<float> vertexUVs;
-    for (size_t f = 0; f < mesh.faces.size(); ++f)
-    {
-        for (int corner = 0; corner < 3; ++corner)
-        {
-            int32_t& v = mesh.faces[f][corner];
-            bool given = static_cast<int>(f) < faceCount;
-            float u = given ? uvs[6 * f + 2 * corner] : 0.0f;
-            float w = given ? uvs[6 * f + 2 * corner + 1] : 0.0f;
-            auto found = corners.emplace(std::make_tuple(v, u, w), static_cast<int32_t>(vertices.size()));
-            if (found.second)
-            {
-                vertices.push_back(mesh.vertices[v]);
-                vertexUVs.push_back(u);
-                vertexUVs.push_back(w);
-            }
-            v = found.first->second;
-        }
-    }
-    mesh.vertices.swap(vertices);
-    mesh.uvs.swap(vertexUVs);
-}
-
 // The native blender: a cancel flag that stays set once raised.
 struct TextureBlender
 {
@@ -624,7 +599,7 @@ BEVEL_API Task* SceneGraph_TexturizeMesh(SceneGraph* scene)
             {
                 return SceneGraph_Inconsistent_Data;
             }
-            SetFaceCornerUVs(*mesh, blended.uvs.data(), static_cast<int>(faces.size()));
+            Mesh_UpdateUVs(mesh, blended.uvs.data(), static_cast<int32_t>(faces.size()));
             mesh->textureWidth = blended.texture.cols;
             mesh->textureHeight = blended.texture.rows;
             mesh->texture.assign(blended.texture.datastart, blended.texture.dataend);
