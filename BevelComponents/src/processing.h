@@ -62,8 +62,10 @@ struct BlendResult
     cv::Mat texture;
 };
 
-// Every face takes the image that sees it best; the images' parts that the faces use are packed
-// into one texture. False when there is nothing to blend, when it can't fit or when cancelled.
-bool BlendTexture(const std::vector<cv::Point3f>& vertices, const std::vector<std::array<int32_t, 3>>& faces,
+// Every face takes the image that sees it best (a face is seen from the side where its corners
+// run counter-clockwise, or clockwise if so given); the images' parts that the faces use are
+// packed into one texture. False when there is nothing to blend, when it can't fit or when
+// cancelled.
+bool BlendTexture(const std::vector<cv::Point3f>& vertices, const std::vector<std::array<int32_t, 3>>& faces, bool clockwise,
     const std::vector<BlendCamera>& cameras, int maxWidth, int maxHeight, const std::function<bool()>& cancelled,
     BlendResult& result);

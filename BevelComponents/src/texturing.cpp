@@ -134,7 +134,8 @@ namespace
 
     // How well the view sees the face: its area in pixels, or 0 when it is behind the camera,
     // partly outside the image, turned away or hidden.
-    float Score(const View& view, const cv::Mat1f& depth, const std::vector<cv::Point3f>& vertices, const std::array<int32_t, 3>& face)
+    float Score(const View& view, const cv::Mat1f& depth, const std::vector<cv::Point3f>& vertices, const std::array<int32_t, 3>& face,
+        bool clockwise)
     {
         if (!InFront(view, face))
         {
@@ -143,7 +144,8 @@ namespace
         const cv::Point3f& a = vertices[face[0]];
         cv::Point3f normal = (vertices[face[1]] - a).cross(vertices[face[2]] - a);
         cv::Point3f centre = (a + vertices[face[1]] + vertices[face[2]]) * (1.0f / 3);
-        if (normal.dot(view.position - centre) <= 0)
+        float facing = normal.dot(view.position - centre);
+        if (clockwise ? facing >= 0 : facing <= 0)
         {
             return 0;
         }
@@ -220,7 +222,7 @@ namespace
     }
 }
 
-bool BlendTexture(const std::vector<cv::Point3f>& vertices, const std::vector<std::array<int32_t, 3>>& faces,
+bool BlendTexture(const std::vector<cv::Point3f>& vertices, const std::vector<std::array<int32_t, 3>>& faces, bool clockwise,
     const std::vector<BlendCamera>& cameras, int maxWidth, int maxHeight, const std::function<bool()>& cancelled,
     BlendResult& result)
 {
@@ -256,7 +258,7 @@ bool BlendTexture(const std::vector<cv::Point3f>& vertices, const std::vector<st
         cv::Mat1f depth = DepthBuffer(views.back(), faces);
         for (size_t f = 0; f < faces.size(); ++f)
         {
-            float score = Score(views.back(), depth, vertices, faces[f]);
+            float score = Score(views.back(), depth, vertices, faces[f], clockwise);
             if (score > best[f])
             {
                 best[f] = score;
@@ -446,8 +448,9 @@ BEVEL_API int32_t TextureBlender_IsCancelled(TextureBlender* blender)
 }
 
 // The image files are the acquired images turned upside down (as TexturingTask saves them), and
-// the texture goes back the same way; the UVs are for the texture the right way up. width and
-// height bound the texture. Nothing is written to folder. Null when cancelled or failed.
+// the texture goes back the same way; the UVs are for the texture the right way up. The faces'
+// corners run clockwise seen from their front (TexturingTask hands them so). width and height
+// bound the texture. Nothing is written to folder. Null when cancelled or failed.
 BEVEL_API TextureBlenderResult* TextureBlender_Blend(TextureBlender* blender, int width, int height,
     const float* vertices, int vertexCount, const int32_t* faces, int faceCount,
     const float* cameras, const char** imageFiles, int imageCount, const char* /*folder*/)
@@ -479,7 +482,7 @@ BEVEL_API TextureBlenderResult* TextureBlender_Blend(TextureBlender* blender, in
     }
 
     BlendResult blended;
-    if (!BlendTexture(points, triangles, images, width, height, [blender] { return blender->cancelled.load(); }, blended))
+    if (!BlendTexture(points, triangles, true, images, width, height, [blender] { return blender->cancelled.load(); }, blended))
     {
         return nullptr;
     }
@@ -589,7 +592,7 @@ BEVEL_API Task* SceneGraph_TexturizeMesh(SceneGraph* scene)
             }
             task.Progress(static_cast<float>(m) / meshes.size(), "Texturing");
             BlendResult blended;
-            if (!BlendTexture(meshVertices[m], faces, cameras, kTextureWidth, kTextureHeight, [&task] { return task.Cancelled(); }, blended))
+            if (!BlendTexture(meshVertices[m], faces, false, cameras, kTextureWidth, kTextureHeight, [&task] { return task.Cancelled(); }, blended))
             {
                 return task.Cancelled() ? MFTask_TaskCancelled : MFTask_TexturingFailed;
             }
