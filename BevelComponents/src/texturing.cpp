@@ -28,8 +28,11 @@ namespace
     // The parts shrink by this factor until they fit the bound.
     const double kShrink = 0.85;
     const double kMinScale = 0.02;
-    // Faces that no image sees take this colour from a small block of the texture.
-    const int kUnseenBlock = 4;
+    // Passes that let faces take the image of most of their neighbours.
+    const int kSmoothingPasses = 2;
+    // Faces that no image sees take this colour from a block of the texture, large enough that
+    // JPEG keeps its middle.
+    const int kUnseenBlock = 32;
     const uint8_t kUnseenGrey = 128;
 
     // The mesh's vertices seen by one camera: pixel positions and depths (0 or less: behind it).
@@ -246,8 +249,8 @@ bool BlendTexture(const std::vector<cv::Point3f>& vertices, const std::vector<st
 
     // Each face takes the image that sees it largest.
     std::vector<View> views;
+    std::vector<float> scores(faces.size() * cameras.size(), 0.0f);
     std::vector<int> choice(faces.size(), -1);
-    std::vector<float> best(faces.size(), 0.0f);
     for (size_t c = 0; c < cameras.size(); ++c)
     {
         if (cancelled())
@@ -258,11 +261,50 @@ bool BlendTexture(const std::vector<cv::Point3f>& vertices, const std::vector<st
         cv::Mat1f depth = DepthBuffer(views.back(), faces);
         for (size_t f = 0; f < faces.size(); ++f)
         {
-            float score = Score(views.back(), depth, vertices, faces[f], clockwise);
-            if (score > best[f])
+            float& score = scores[f * cameras.size() + c];
+            score = Score(views.back(), depth, vertices, faces[f], clockwise);
+            if (score > 0 && (choice[f] < 0 || score > scores[f * cameras.size() + choice[f]]))
             {
-                best[f] = score;
                 choice[f] = static_cast<int>(c);
+            }
+        }
+    }
+
+    // The faces across each edge (-1 at a border).
+    std::vector<std::array<int, 3>> neighbours(faces.size(), {-1, -1, -1});
+    std::map<std::pair<int32_t, int32_t>, std::pair<int, int>> edges;
+    for (size_t f = 0; f < faces.size(); ++f)
+    {
+        for (int e = 0; e < 3; ++e)
+        {
+            int32_t a = faces[f][e], b = faces[f][(e + 1) % 3];
+            auto found = edges.emplace(std::make_pair(std::min(a, b), std::max(a, b)), std::make_pair(static_cast<int>(f), e));
+            if (!found.second)
+            {
+                neighbours[f][e] = found.first->second.first;
+                neighbours[found.first->second.first][found.first->second.second] = static_cast<int>(f);
+            }
+        }
+    }
+
+    // A face whose neighbours mostly took another image that sees it too takes that one, so that
+    // the charts don't break up where the images meet.
+    for (int pass = 0; pass < kSmoothingPasses; ++pass)
+    {
+        for (size_t f = 0; f < faces.size(); ++f)
+        {
+            for (int e = 0; e < 3 && choice[f] >= 0; ++e)
+            {
+                int other = neighbours[f][e] < 0 ? -1 : choice[neighbours[f][e]];
+                int agreeing = 0;
+                for (int g : neighbours[f])
+                {
+                    agreeing += g >= 0 && choice[g] == other;
+                }
+                if (other >= 0 && other != choice[f] && agreeing >= 2 && scores[f * cameras.size() + other] > 0)
+                {
+                    choice[f] = other;
+                }
             }
         }
     }
@@ -270,25 +312,13 @@ bool BlendTexture(const std::vector<cv::Point3f>& vertices, const std::vector<st
     // Faces that share an edge and an image make one chart.
     std::vector<int> parent(faces.size());
     std::iota(parent.begin(), parent.end(), 0);
-    std::map<std::pair<int32_t, int32_t>, int> edges;
     for (size_t f = 0; f < faces.size(); ++f)
     {
-        if (choice[f] < 0)
+        for (int g : neighbours[f])
         {
-            continue;
-        }
-        for (int e = 0; e < 3; ++e)
-        {
-            int32_t a = faces[f][e], b = faces[f][(e + 1) % 3];
-            auto key = std::make_pair(std::min(a, b), std::max(a, b));
-            auto found = edges.find(key);
-            if (found == edges.end())
+            if (g >= 0 && choice[f] >= 0 && choice[g] == choice[f])
             {
-                edges.emplace(key, static_cast<int>(f));
-            }
-            else if (choice[found->second] == choice[f])
-            {
-                parent[Root(parent, static_cast<int>(f))] = Root(parent, found->second);
+                parent[Root(parent, static_cast<int>(f))] = Root(parent, g);
             }
         }
     }
