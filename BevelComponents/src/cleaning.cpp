@@ -8,180 +8,181 @@
 
 namespace
 {
-    // Neighbours that a point's noise score averages over.
-    const int kNoiseNeighbours = 8;
+// Neighbours that a point's noise score averages over.
+const int kNoiseNeighbours = 8;
 
-    // The marking task last started; the next one waits for it.
-    std::mutex noiseMutex;
-    Task* noiseTask = nullptr;
+// The marking task last started; the next one waits for it.
+std::mutex noiseMutex;
+Task* noiseTask = nullptr;
 
-    // The open status bracket: the statuses of every cloud when it was opened.
-    struct Bracket
+// The open status bracket: the statuses of every cloud when it was opened.
+struct Bracket
+{
+    SceneGraph* scene = nullptr;
+    bool withUI = false;
+    std::array<float, 4> uiBefore{};
+    std::vector<std::pair<PointCloud*, std::vector<PointStatus>>> before;
+};
+std::mutex bracketMutex;
+std::unique_ptr<Bracket> bracket;
+
+bool IsSelected(PointStatus status)
+{
+    return status == PointStatus::Selected_Brush || status == PointStatus::Selected_Cropped ||
+        status == PointStatus::Selected_Noisy;
+}
+
+// Notifies each cloud once, for the property that its change names.
+void NotifyChanged(std::vector<PointCloud*> clouds, ObservableProperty property)
+{
+    std::sort(clouds.begin(), clouds.end());
+    clouds.erase(std::unique(clouds.begin(), clouds.end()), clouds.end());
+    if (!clouds.empty())
     {
-        SceneGraph* scene = nullptr;
-        bool withUI = false;
-        std::array<float, 4> uiBefore{};
-        std::vector<std::pair<PointCloud*, std::vector<PointStatus>>> before;
-    };
-    std::mutex bracketMutex;
-    std::unique_ptr<Bracket> bracket;
-
-    bool IsSelected(PointStatus status)
-    {
-        return status == PointStatus::Selected_Brush || status == PointStatus::Selected_Cropped ||
-            status == PointStatus::Selected_Noisy;
+        MarkProjectChanged();
     }
-
-    // Notifies each cloud once, for the property that its change names.
-    void NotifyChanged(std::vector<PointCloud*> clouds, ObservableProperty property)
+    for (PointCloud* cloud : clouds)
     {
-        std::sort(clouds.begin(), clouds.end());
-        clouds.erase(std::unique(clouds.begin(), clouds.end()), clouds.end());
-        if (!clouds.empty())
-        {
-            MarkProjectChanged();
-        }
-        for (PointCloud* cloud : clouds)
-        {
-            cloud->Notify(property);
-        }
+        cloud->Notify(property);
     }
+}
 
-    // Marks Selected_Noisy the given share of the visible points that lie furthest from their
-    // neighbours; only Default points change. Returns the clouds changed.
-    std::vector<PointCloud*> MarkNoisy(SceneGraph& scene, float percent)
+// Marks Selected_Noisy the given share of the visible points that lie furthest from their
+// neighbours; only Default points change. Returns the clouds changed.
+std::vector<PointCloud*> MarkNoisy(SceneGraph& scene, float percent)
+{
+    std::vector<PointCloud*> changed;
+    WorldPoints world = CollectVisiblePoints(scene);
+    size_t count = world.positions.size();
+    size_t marked = static_cast<size_t>(std::lround(std::min(100.0f, std::max(0.0f, percent)) / 100.0 * count));
+    if (marked == 0)
     {
-        std::vector<PointCloud*> changed;
-        WorldPoints world = CollectVisiblePoints(scene);
-        size_t count = world.positions.size();
-        size_t marked = static_cast<size_t>(std::lround(std::min(100.0f, std::max(0.0f, percent)) / 100.0 * count));
-        if (marked == 0)
-        {
-            return changed;
-        }
-
-        std::vector<float> score(count, 0.0f);
-        if (marked < count)
-        {
-            NeighbourSearch search(world.positions);
-            cv::Mat indices, distances;
-            // The nearest found is the point itself.
-            search.Find(world.positions, kNoiseNeighbours + 1, indices, distances);
-            for (size_t i = 0; i < count; ++i)
-            {
-                const float* row = distances.ptr<float>(static_cast<int>(i));
-                for (int k = 1; k < distances.cols; ++k)
-                {
-                    score[i] += std::sqrt(row[k]);
-                }
-            }
-        }
-
-        std::vector<size_t> order(count);
-        for (size_t i = 0; i < count; ++i)
-        {
-            order[i] = i;
-        }
-        std::nth_element(order.begin(), order.begin() + (marked - 1), order.end(),
-            [&score](size_t a, size_t b) { return score[a] > score[b]; });
-
-        for (size_t n = 0; n < marked; ++n)
-        {
-            auto origin = world.origins[order[n]];
-            PointStatus& status = origin.first->statuses[origin.second];
-            if (status == PointStatus::Default)
-            {
-                status = PointStatus::Selected_Noisy;
-                changed.push_back(origin.first);
-            }
-        }
         return changed;
     }
 
-    // Joins and frees the marking task last started, so its marks are in place; the caller holds
-    // noiseMutex.
-    void JoinNoiseTask()
+    std::vector<float> score(count, 0.0f);
+    if (marked < count)
     {
-        if (noiseTask)
+        NeighbourSearch search(world.positions);
+        cv::Mat indices, distances;
+        // The nearest found is the point itself.
+        search.Find(world.positions, kNoiseNeighbours + 1, indices, distances);
+        for (size_t i = 0; i < count; ++i)
         {
-            noiseTask->Join();
-            delete noiseTask;
-            noiseTask = nullptr;
+            const float* row = distances.ptr<float>(static_cast<int>(i));
+            for (int k = 1; k < distances.cols; ++k)
+            {
+                score[i] += std::sqrt(row[k]);
+            }
         }
     }
 
-    void WaitForNoiseMarking()
+    std::vector<size_t> order(count);
+    for (size_t i = 0; i < count; ++i)
     {
-        std::lock_guard<std::mutex> guard(noiseMutex);
-        JoinNoiseTask();
+        order[i] = i;
     }
+    std::nth_element(order.begin(), order.begin() + (marked - 1), order.end(),
+        [&score](size_t a, size_t b) { return score[a] > score[b]; });
 
-    void OpenBracket(SceneGraph* scene, bool withUI, const std::array<float, 4>& ui)
+    for (size_t n = 0; n < marked; ++n)
     {
-        WaitForNoiseMarking();
-        std::lock_guard<std::recursive_mutex> lock(scene->mutex);
+        auto origin = world.origins[order[n]];
+        PointStatus& status = origin.first->statuses[origin.second];
+        if (status == PointStatus::Default)
+        {
+            status = PointStatus::Selected_Noisy;
+            changed.push_back(origin.first);
+        }
+    }
+    return changed;
+}
+
+// Joins and frees the marking task last started, so its marks are in place; the caller holds
+// noiseMutex.
+void JoinNoiseTask()
+{
+    if (noiseTask)
+    {
+        noiseTask->Join();
+        delete noiseTask;
+        noiseTask = nullptr;
+    }
+}
+
+void WaitForNoiseMarking()
+{
+    std::lock_guard<std::mutex> guard(noiseMutex);
+    JoinNoiseTask();
+}
+
+void OpenBracket(SceneGraph* scene, bool withUI, const std::array<float, 4>& ui)
+{
+    WaitForNoiseMarking();
+    std::lock_guard<std::recursive_mutex> lock(scene->mutex);
+    std::lock_guard<std::mutex> guard(bracketMutex);
+    if (bracket && bracket->scene == scene)
+    {
+        // A bracket already open keeps its first statuses; one left open on another scene
+        // is dropped.
+        return;
+    }
+    bracket.reset(new Bracket());
+    bracket->scene = scene;
+    bracket->withUI = withUI;
+    bracket->uiBefore = ui;
+    for (PointCloud* cloud : scene->clouds)
+    {
+        bracket->before.emplace_back(cloud, cloud->statuses);
+    }
+}
+
+void CloseBracket(SceneGraph* scene, bool withUI, const std::array<float, 4>& ui)
+{
+    WaitForNoiseMarking();
+    std::lock_guard<std::recursive_mutex> lock(scene->mutex);
+    std::unique_ptr<Bracket> open;
+    {
         std::lock_guard<std::mutex> guard(bracketMutex);
-        if (bracket)
+        if (!bracket || bracket->scene != scene)
         {
-            // A bracket already open keeps its first statuses.
             return;
         }
-        bracket.reset(new Bracket());
-        bracket->scene = scene;
-        bracket->withUI = withUI;
-        bracket->uiBefore = ui;
-        for (PointCloud* cloud : scene->clouds)
-        {
-            bracket->before.emplace_back(cloud, cloud->statuses);
-        }
+        open = std::move(bracket);
     }
 
-    void CloseBracket(SceneGraph* scene, bool withUI, const std::array<float, 4>& ui)
+    std::vector<StatusChange> changes;
+    for (auto& entry : open->before)
     {
-        WaitForNoiseMarking();
-        std::lock_guard<std::recursive_mutex> lock(scene->mutex);
-        std::unique_ptr<Bracket> open;
+        PointCloud* cloud = entry.first;
+        // A cloud removed from the scene since the bracket opened takes no part.
+        if (std::find(scene->clouds.begin(), scene->clouds.end(), cloud) == scene->clouds.end())
         {
-            std::lock_guard<std::mutex> guard(bracketMutex);
-            if (!bracket || bracket->scene != scene)
-            {
-                return;
-            }
-            open = std::move(bracket);
+            continue;
         }
-
-        std::vector<StatusChange> changes;
-        for (auto& entry : open->before)
+        if (cloud->statuses != entry.second)
         {
-            PointCloud* cloud = entry.first;
-            // A cloud removed from the scene since the bracket opened takes no part.
-            if (std::find(scene->clouds.begin(), scene->clouds.end(), cloud) == scene->clouds.end())
-            {
-                continue;
-            }
-            if (cloud->statuses != entry.second)
-            {
-                changes.push_back(StatusChange{cloud, std::move(entry.second), cloud->statuses});
-            }
+            changes.push_back(StatusChange{cloud, std::move(entry.second), cloud->statuses});
         }
-
-        bool hasUI = open->withUI || withUI;
-        std::array<float, 4> uiBefore = open->withUI ? open->uiBefore : ui;
-        std::array<float, 4> uiAfter = withUI ? ui : open->uiBefore;
-        if (changes.empty() && (!hasUI || uiBefore == uiAfter))
-        {
-            return;
-        }
-        if (hasUI)
-        {
-            PushCommand(std::unique_ptr<Command>(new PointStatusCommand(std::move(changes), uiBefore, uiAfter)));
-        }
-        else
-        {
-            PushCommand(std::unique_ptr<Command>(new PointStatusCommand(std::move(changes))));
-        }
-        MarkProjectChanged();
     }
+
+    bool hasUI = open->withUI || withUI;
+    std::array<float, 4> uiBefore = open->withUI ? open->uiBefore : ui;
+    std::array<float, 4> uiAfter = withUI ? ui : open->uiBefore;
+    if (changes.empty() && (!hasUI || uiBefore == uiAfter))
+    {
+        return;
+    }
+    if (hasUI)
+    {
+        PushCommand(std::unique_ptr<Command>(new PointStatusCommand(std::move(changes), uiBefore, uiAfter)));
+    }
+    else
+    {
+        PushCommand(std::unique_ptr<Command>(new PointStatusCommand(std::move(changes))));
+    }
+    MarkProjectChanged();
+}
 }
 
 BEVEL_API void* SceneGraph_MarkNoisyPointsThreaded(SceneGraph* scene, float percent)

@@ -7,54 +7,54 @@
 
 namespace
 {
-    // A point is drawn as a square of this many pixels a side.
-    const int kDotSize = 3;
+// A point is drawn as a square of this many pixels a side.
+const int kDotSize = 3;
 
-    // Draws the points (x, y pairs; NaN or outside the image: skipped) with the colour of image at
-    // each point, or with the brighter of image and alternate in each channel when alternate is
-    // given. Pixels are 32-bit B, G, R, A with rows of width * 4 bytes.
-    void DrawLaser(int width, int height, uint8_t* target, bool alpha, const float* points, int count,
-        const uint8_t* image, const uint8_t* alternate)
+// Draws the points (x, y pairs; NaN or outside the image: skipped) with the colour of image at
+// each point, or with the brighter of image and alternate in each channel when alternate is
+// given. Pixels are 32-bit B, G, R, A with rows of width * 4 bytes.
+void DrawLaser(int width, int height, uint8_t* target, bool alpha, const float* points, int count,
+    const uint8_t* image, const uint8_t* alternate)
+{
+    if (!points || !image)
     {
-        if (!points || !image)
+        return;
+    }
+    for (int i = 0; i < count; ++i)
+    {
+        float x = points[2 * i], y = points[2 * i + 1];
+        if (std::isnan(x) || std::isnan(y))
         {
-            return;
+            continue;
         }
-        for (int i = 0; i < count; ++i)
+        int cx = static_cast<int>(std::lround(x)), cy = static_cast<int>(std::lround(y));
+        if (cx < 0 || cy < 0 || cx >= width || cy >= height)
         {
-            float x = points[2 * i], y = points[2 * i + 1];
-            if (std::isnan(x) || std::isnan(y))
+            continue;
+        }
+        size_t at = (static_cast<size_t>(cy) * width + cx) * 4;
+        uint8_t colour[4];
+        for (int c = 0; c < 4; ++c)
+        {
+            colour[c] = alternate ? std::max(image[at + c], alternate[at + c]) : image[at + c];
+        }
+        if (!alpha)
+        {
+            colour[3] = 255;
+        }
+        for (int dy = -kDotSize / 2; dy <= kDotSize / 2; ++dy)
+        {
+            for (int dx = -kDotSize / 2; dx <= kDotSize / 2; ++dx)
             {
-                continue;
-            }
-            int cx = static_cast<int>(std::lround(x)), cy = static_cast<int>(std::lround(y));
-            if (cx < 0 || cy < 0 || cx >= width || cy >= height)
-            {
-                continue;
-            }
-            size_t at = (static_cast<size_t>(cy) * width + cx) * 4;
-            uint8_t colour[4];
-            for (int c = 0; c < 4; ++c)
-            {
-                colour[c] = alternate ? std::max(image[at + c], alternate[at + c]) : image[at + c];
-            }
-            if (!alpha)
-            {
-                colour[3] = 255;
-            }
-            for (int dy = -kDotSize / 2; dy <= kDotSize / 2; ++dy)
-            {
-                for (int dx = -kDotSize / 2; dx <= kDotSize / 2; ++dx)
+                int px = cx + dx, py = cy + dy;
+                if (px >= 0 && py >= 0 && px < width && py < height)
                 {
-                    int px = cx + dx, py = cy + dy;
-                    if (px >= 0 && py >= 0 && px < width && py < height)
-                    {
-                        std::copy(colour, colour + 4, target + (static_cast<size_t>(py) * width + px) * 4);
-                    }
+                    std::copy(colour, colour + 4, target + (static_cast<size_t>(py) * width + px) * 4);
                 }
             }
         }
     }
+}
 }
 
 // Laser 1 is drawn first and laser 2 over it. With alpha false the drawn pixels are opaque; with

@@ -18,211 +18,211 @@ BEVEL_API void Mesh_UpdateUVs(Mesh* mesh, const float* uvs, int32_t faceCount);
 
 namespace
 {
-    // The texture bound of SceneGraph_TexturizeMesh, as TexturingTask gives the blender.
-    const int kTextureWidth = 1280;
-    const int kTextureHeight = 960;
-    // Image pixels kept around each part, so that sampling at its edges stays inside it.
-    const int kPadding = 2;
-    // A face is hidden when something is nearer than its depth by more than this share.
-    const float kDepthTolerance = 0.01f;
-    // The parts shrink by this factor until they fit the bound.
-    const double kShrink = 0.85;
-    const double kMinScale = 0.02;
-    // Passes that let faces take the image of most of their neighbours.
-    const int kSmoothingPasses = 2;
-    // Faces that no image sees take this colour from a block of the texture, large enough that
-    // JPEG keeps its middle.
-    const int kUnseenBlock = 32;
-    const uint8_t kUnseenGrey = 128;
+// The texture bound of SceneGraph_TexturizeMesh, as TexturingTask gives the blender.
+const int kTextureWidth = 1280;
+const int kTextureHeight = 960;
+// Image pixels kept around each part, so that sampling at its edges stays inside it.
+const int kPadding = 2;
+// A face is hidden when something is nearer than its depth by more than this share.
+const float kDepthTolerance = 0.01f;
+// The parts shrink by this factor until they fit the bound.
+const double kShrink = 0.85;
+const double kMinScale = 0.02;
+// Passes that let faces take the image of most of their neighbours.
+const int kSmoothingPasses = 2;
+// Faces that no image sees take this colour from a block of the texture, large enough that
+// JPEG keeps its middle.
+const int kUnseenBlock = 32;
+const uint8_t kUnseenGrey = 128;
 
-    // The mesh's vertices seen by one camera: pixel positions and depths (0 or less: behind it).
-    struct View
+// The mesh's vertices seen by one camera: pixel positions and depths (0 or less: behind it).
+struct View
+{
+    std::vector<cv::Point2f> pixels;
+    std::vector<float> depths;
+    cv::Point3f position;
+    int width = 0;
+    int height = 0;
+};
+
+// Projects with the camera's pose (forward = its normal, image y down) and its lens model.
+View Project(const std::vector<cv::Point3f>& vertices, const BlendCamera& camera)
+{
+    const std::array<float, 21>& c = camera.camera;
+    View view;
+    view.width = camera.image.cols;
+    view.height = camera.image.rows;
+    view.position = cv::Point3f(c[0], c[1], c[2]);
+    view.depths.assign(vertices.size(), 0.0f);
+    view.pixels.assign(vertices.size(), cv::Point2f());
+
+    cv::Vec3d forward(c[3], c[4], c[5]), up(c[6], c[7], c[8]);
+    cv::Vec3d right = forward.cross(up);
+    if (cv::norm(forward) == 0 || cv::norm(right) == 0)
     {
-        std::vector<cv::Point2f> pixels;
-        std::vector<float> depths;
-        cv::Point3f position;
-        int width = 0;
-        int height = 0;
-    };
-
-    // Projects with the camera's pose (forward = its normal, image y down) and its lens model.
-    View Project(const std::vector<cv::Point3f>& vertices, const BlendCamera& camera)
-    {
-        const std::array<float, 21>& c = camera.camera;
-        View view;
-        view.width = camera.image.cols;
-        view.height = camera.image.rows;
-        view.position = cv::Point3f(c[0], c[1], c[2]);
-        view.depths.assign(vertices.size(), 0.0f);
-        view.pixels.assign(vertices.size(), cv::Point2f());
-
-        cv::Vec3d forward(c[3], c[4], c[5]), up(c[6], c[7], c[8]);
-        cv::Vec3d right = forward.cross(up);
-        if (cv::norm(forward) == 0 || cv::norm(right) == 0)
-        {
-            return view;
-        }
-        forward /= cv::norm(forward);
-        right /= cv::norm(right);
-        cv::Vec3d down = forward.cross(right);
-        cv::Matx33d rotation(right[0], right[1], right[2], down[0], down[1], down[2], forward[0], forward[1], forward[2]);
-        cv::Vec3d translation = -(rotation * cv::Vec3d(c[0], c[1], c[2]));
-        for (size_t i = 0; i < vertices.size(); ++i)
-        {
-            view.depths[i] = static_cast<float>((rotation * cv::Vec3d(vertices[i].x, vertices[i].y, vertices[i].z) + translation)[2]);
-        }
-        cv::Vec3d rvec;
-        cv::Rodrigues(rotation, rvec);
-        cv::Matx33d intrinsics(c[9], 0, c[11], 0, c[10], c[12], 0, 0, 1);
-        std::vector<double> distortion(c.begin() + 13, c.end());
-        if (!vertices.empty())
-        {
-            cv::projectPoints(vertices, rvec, translation, intrinsics, distortion, view.pixels);
-        }
         return view;
     }
-
-    bool InFront(const View& view, const std::array<int32_t, 3>& face)
+    forward /= cv::norm(forward);
+    right /= cv::norm(right);
+    cv::Vec3d down = forward.cross(right);
+    cv::Matx33d rotation(right[0], right[1], right[2], down[0], down[1], down[2], forward[0], forward[1], forward[2]);
+    cv::Vec3d translation = -(rotation * cv::Vec3d(c[0], c[1], c[2]));
+    for (size_t i = 0; i < vertices.size(); ++i)
     {
-        return view.depths[face[0]] > 0 && view.depths[face[1]] > 0 && view.depths[face[2]] > 0;
+        view.depths[i] = static_cast<float>((rotation * cv::Vec3d(vertices[i].x, vertices[i].y, vertices[i].z) + translation)[2]);
     }
-
-    float Cross(const cv::Point2f& a, const cv::Point2f& b, const cv::Point2f& c)
+    cv::Vec3d rvec;
+    cv::Rodrigues(rotation, rvec);
+    cv::Matx33d intrinsics(c[9], 0, c[11], 0, c[10], c[12], 0, 0, 1);
+    std::vector<double> distortion(c.begin() + 13, c.end());
+    if (!vertices.empty())
     {
-        return (b.x - a.x) * (c.y - a.y) - (b.y - a.y) * (c.x - a.x);
+        cv::projectPoints(vertices, rvec, translation, intrinsics, distortion, view.pixels);
     }
+    return view;
+}
 
-    // The nearest depth at each pixel centre of the image.
-    cv::Mat1f DepthBuffer(const View& view, const std::vector<std::array<int32_t, 3>>& faces)
-    {
-        cv::Mat1f depth(view.height, view.width, std::numeric_limits<float>::infinity());
-        for (const auto& face : faces)
-        {
-            if (!InFront(view, face))
-            {
-                continue;
-            }
-            const cv::Point2f& a = view.pixels[face[0]];
-            const cv::Point2f& b = view.pixels[face[1]];
-            const cv::Point2f& c = view.pixels[face[2]];
-            float area = Cross(a, b, c);
-            if (area == 0)
-            {
-                continue;
-            }
-            int x0 = std::max(0, static_cast<int>(std::ceil(std::min({a.x, b.x, c.x}))));
-            int x1 = std::min(view.width - 1, static_cast<int>(std::floor(std::max({a.x, b.x, c.x}))));
-            int y0 = std::max(0, static_cast<int>(std::ceil(std::min({a.y, b.y, c.y}))));
-            int y1 = std::min(view.height - 1, static_cast<int>(std::floor(std::max({a.y, b.y, c.y}))));
-            float inverse[3] = {1 / view.depths[face[0]], 1 / view.depths[face[1]], 1 / view.depths[face[2]]};
-            for (int y = y0; y <= y1; ++y)
-            {
-                for (int x = x0; x <= x1; ++x)
-                {
-                    cv::Point2f p(static_cast<float>(x), static_cast<float>(y));
-                    float wa = Cross(b, c, p) / area, wb = Cross(c, a, p) / area, wc = Cross(a, b, p) / area;
-                    if (wa < -1e-4f || wb < -1e-4f || wc < -1e-4f)
-                    {
-                        continue;
-                    }
-                    // Depth is interpolated through its inverse, which is linear on the image.
-                    float z = 1 / (wa * inverse[0] + wb * inverse[1] + wc * inverse[2]);
-                    float& stored = depth(y, x);
-                    stored = std::min(stored, z);
-                }
-            }
-        }
-        return depth;
-    }
+bool InFront(const View& view, const std::array<int32_t, 3>& face)
+{
+    return view.depths[face[0]] > 0 && view.depths[face[1]] > 0 && view.depths[face[2]] > 0;
+}
 
-    // How well the view sees the face: its area in pixels, or 0 when it is behind the camera,
-    // partly outside the image, turned away or hidden.
-    float Score(const View& view, const cv::Mat1f& depth, const std::vector<cv::Point3f>& vertices, const std::array<int32_t, 3>& face,
-        bool clockwise)
+float Cross(const cv::Point2f& a, const cv::Point2f& b, const cv::Point2f& c)
+{
+    return (b.x - a.x) * (c.y - a.y) - (b.y - a.y) * (c.x - a.x);
+}
+
+// The nearest depth at each pixel centre of the image.
+cv::Mat1f DepthBuffer(const View& view, const std::vector<std::array<int32_t, 3>>& faces)
+{
+    cv::Mat1f depth(view.height, view.width, std::numeric_limits<float>::infinity());
+    for (const auto& face : faces)
     {
         if (!InFront(view, face))
         {
+            continue;
+        }
+        const cv::Point2f& a = view.pixels[face[0]];
+        const cv::Point2f& b = view.pixels[face[1]];
+        const cv::Point2f& c = view.pixels[face[2]];
+        float area = Cross(a, b, c);
+        if (area == 0)
+        {
+            continue;
+        }
+        int x0 = std::max(0, static_cast<int>(std::ceil(std::min({a.x, b.x, c.x}))));
+        int x1 = std::min(view.width - 1, static_cast<int>(std::floor(std::max({a.x, b.x, c.x}))));
+        int y0 = std::max(0, static_cast<int>(std::ceil(std::min({a.y, b.y, c.y}))));
+        int y1 = std::min(view.height - 1, static_cast<int>(std::floor(std::max({a.y, b.y, c.y}))));
+        float inverse[3] = {1 / view.depths[face[0]], 1 / view.depths[face[1]], 1 / view.depths[face[2]]};
+        for (int y = y0; y <= y1; ++y)
+        {
+            for (int x = x0; x <= x1; ++x)
+            {
+                cv::Point2f p(static_cast<float>(x), static_cast<float>(y));
+                float wa = Cross(b, c, p) / area, wb = Cross(c, a, p) / area, wc = Cross(a, b, p) / area;
+                if (wa < -1e-4f || wb < -1e-4f || wc < -1e-4f)
+                {
+                    continue;
+                }
+                // Depth is interpolated through its inverse, which is linear on the image.
+                float z = 1 / (wa * inverse[0] + wb * inverse[1] + wc * inverse[2]);
+                float& stored = depth(y, x);
+                stored = std::min(stored, z);
+            }
+        }
+    }
+    return depth;
+}
+
+// How well the view sees the face: its area in pixels, or 0 when it is behind the camera,
+// partly outside the image, turned away or hidden.
+float Score(const View& view, const cv::Mat1f& depth, const std::vector<cv::Point3f>& vertices, const std::array<int32_t, 3>& face,
+    bool clockwise)
+{
+    if (!InFront(view, face))
+    {
+        return 0;
+    }
+    const cv::Point3f& a = vertices[face[0]];
+    cv::Point3f normal = (vertices[face[1]] - a).cross(vertices[face[2]] - a);
+    cv::Point3f centre = (a + vertices[face[1]] + vertices[face[2]]) * (1.0f / 3);
+    float facing = normal.dot(view.position - centre);
+    if (clockwise ? facing >= 0 : facing <= 0)
+    {
+        return 0;
+    }
+    cv::Point2f centrePixel;
+    for (int32_t v : face)
+    {
+        const cv::Point2f& p = view.pixels[v];
+        if (p.x < 0 || p.y < 0 || p.x > view.width - 1 || p.y > view.height - 1)
+        {
             return 0;
         }
-        const cv::Point3f& a = vertices[face[0]];
-        cv::Point3f normal = (vertices[face[1]] - a).cross(vertices[face[2]] - a);
-        cv::Point3f centre = (a + vertices[face[1]] + vertices[face[2]]) * (1.0f / 3);
-        float facing = normal.dot(view.position - centre);
-        if (clockwise ? facing >= 0 : facing <= 0)
-        {
-            return 0;
-        }
-        cv::Point2f centrePixel;
-        for (int32_t v : face)
-        {
-            const cv::Point2f& p = view.pixels[v];
-            if (p.x < 0 || p.y < 0 || p.x > view.width - 1 || p.y > view.height - 1)
-            {
-                return 0;
-            }
-            centrePixel += p * (1.0f / 3);
-        }
-        float centreDepth = 3 / (1 / view.depths[face[0]] + 1 / view.depths[face[1]] + 1 / view.depths[face[2]]);
-        float nearest = depth(cvRound(centrePixel.y), cvRound(centrePixel.x));
-        if (centreDepth > nearest * (1 + kDepthTolerance))
-        {
-            return 0;
-        }
-        return std::abs(Cross(view.pixels[face[0]], view.pixels[face[1]], view.pixels[face[2]])) / 2;
+        centrePixel += p * (1.0f / 3);
     }
-
-    int Root(std::vector<int>& parent, int i)
+    float centreDepth = 3 / (1 / view.depths[face[0]] + 1 / view.depths[face[1]] + 1 / view.depths[face[2]]);
+    float nearest = depth(cvRound(centrePixel.y), cvRound(centrePixel.x));
+    if (centreDepth > nearest * (1 + kDepthTolerance))
     {
-        while (parent[i] != i)
-        {
-            parent[i] = parent[parent[i]];
-            i = parent[i];
-        }
-        return i;
+        return 0;
     }
+    return std::abs(Cross(view.pixels[face[0]], view.pixels[face[1]], view.pixels[face[2]])) / 2;
+}
 
-    // Faces joined by edges that take the same image, and the part of that image they cover.
-    struct Chart
+int Root(std::vector<int>& parent, int i)
+{
+    while (parent[i] != i)
     {
-        int camera = -1;
-        cv::Rect source;
-        cv::Size size;
-        cv::Point place;
-    };
-
-    // Places the charts' sizes in rows no wider than width; false when they overflow height.
-    bool Pack(std::vector<Chart>& charts, int width, int height, cv::Size& used)
-    {
-        std::vector<size_t> order(charts.size());
-        std::iota(order.begin(), order.end(), 0);
-        std::sort(order.begin(), order.end(), [&charts](size_t a, size_t b) { return charts[a].size.height > charts[b].size.height; });
-        int x = 0, y = 0, rowHeight = 0;
-        used = cv::Size(0, 0);
-        for (size_t i : order)
-        {
-            cv::Size size = charts[i].size;
-            if (size.width > width)
-            {
-                return false;
-            }
-            if (x + size.width > width)
-            {
-                y += rowHeight;
-                x = 0;
-                rowHeight = 0;
-            }
-            if (y + size.height > height)
-            {
-                return false;
-            }
-            charts[i].place = cv::Point(x, y);
-            x += size.width;
-            rowHeight = std::max(rowHeight, size.height);
-            used.width = std::max(used.width, x);
-            used.height = std::max(used.height, y + size.height);
-        }
-        return true;
+        parent[i] = parent[parent[i]];
+        i = parent[i];
     }
+    return i;
+}
+
+// Faces joined by edges that take the same image, and the part of that image they cover.
+struct Chart
+{
+    int camera = -1;
+    cv::Rect source;
+    cv::Size size;
+    cv::Point place;
+};
+
+// Places the charts' sizes in rows no wider than width; false when they overflow height.
+bool Pack(std::vector<Chart>& charts, int width, int height, cv::Size& used)
+{
+    std::vector<size_t> order(charts.size());
+    std::iota(order.begin(), order.end(), 0);
+    std::sort(order.begin(), order.end(), [&charts](size_t a, size_t b) { return charts[a].size.height > charts[b].size.height; });
+    int x = 0, y = 0, rowHeight = 0;
+    used = cv::Size(0, 0);
+    for (size_t i : order)
+    {
+        cv::Size size = charts[i].size;
+        if (size.width > width)
+        {
+            return false;
+        }
+        if (x + size.width > width)
+        {
+            y += rowHeight;
+            x = 0;
+            rowHeight = 0;
+        }
+        if (y + size.height > height)
+        {
+            return false;
+        }
+        charts[i].place = cv::Point(x, y);
+        x += size.width;
+        rowHeight = std::max(rowHeight, size.height);
+        used.width = std::max(used.width, x);
+        used.height = std::max(used.height, y + size.height);
+    }
+    return true;
+}
 }
 
 bool BlendTexture(const std::vector<cv::Point3f>& vertices, const std::vector<std::array<int32_t, 3>>& faces, bool clockwise,
