@@ -7,6 +7,7 @@
 #include <algorithm>
 #include <cstring>
 #include <iostream>
+#include <set>
 
 namespace
 {
@@ -167,6 +168,30 @@ std::u16string Number(size_t n)
 
 // ---- Data model ----
 
+namespace
+{
+std::mutex observersMutex;
+std::set<const GraphicObserver*> observers;
+}
+
+GraphicObserver::GraphicObserver()
+{
+    std::lock_guard<std::mutex> lock(observersMutex);
+    observers.insert(this);
+}
+
+GraphicObserver::~GraphicObserver()
+{
+    std::lock_guard<std::mutex> lock(observersMutex);
+    observers.erase(this);
+}
+
+bool GraphicObserver::Alive(const GraphicObserver* observer)
+{
+    std::lock_guard<std::mutex> lock(observersMutex);
+    return observers.count(observer) > 0;
+}
+
 void GraphicObserver::Subscribe(const std::string& id, Callback callback)
 {
     std::lock_guard<std::mutex> lock(mutex);
@@ -308,15 +333,15 @@ void PointCloud::UpdatePointStatus(const int32_t* indices, int count, PointStatu
 SceneGraph::~SceneGraph()
 {
     // Undo must not reach the graphics of a scene that is gone; delete commands free the
-    // graphics they hold.
+    // graphics they hold. The graphics go without notifying Deletion: their observers go with
+    // them, and a managed handler's late Unsubscribe finds none.
     ClearCommands();
-    std::vector<Graphic*> graphics(clouds.begin(), clouds.end());
-    graphics.insert(graphics.end(), meshes.begin(), meshes.end());
-    clouds.clear();
-    meshes.clear();
-    for (Graphic* graphic : graphics)
+    for (Graphic* graphic : clouds)
     {
-        graphic->Notify(ObservableProperty::Deletion);
+        delete graphic;
+    }
+    for (Graphic* graphic : meshes)
+    {
         delete graphic;
     }
 }
@@ -560,7 +585,7 @@ BEVEL_API GraphicObserver* Graphic_GetGraphicObserver(Graphic* graphic)
 
 BEVEL_API void GraphicObserver_Subscribe(GraphicObserver* observer, const char* id, GraphicObserver::Callback callback)
 {
-    if (observer && id)
+    if (id && GraphicObserver::Alive(observer))
     {
         observer->Subscribe(id, callback);
     }
@@ -568,7 +593,7 @@ BEVEL_API void GraphicObserver_Subscribe(GraphicObserver* observer, const char* 
 
 BEVEL_API void GraphicObserver_Unsubscribe(GraphicObserver* observer, const char* id)
 {
-    if (observer && id)
+    if (id && GraphicObserver::Alive(observer))
     {
         observer->Unsubscribe(id);
     }

@@ -104,6 +104,11 @@ class GraphicObserver
 {
 public:
     using Callback = void (*)(int32_t property);
+    // Observers are kept in a list of live ones, so that a late Subscribe or Unsubscribe on one
+    // that was deleted with its graphic does nothing.
+    GraphicObserver();
+    ~GraphicObserver();
+    static bool Alive(const GraphicObserver* observer);
     void Subscribe(const std::string& id, Callback callback);
     void Unsubscribe(const std::string& id);
     void Notify(ObservableProperty property);
@@ -218,13 +223,18 @@ public:
     void Progress(float value, const std::string& message);
     // The managed delegate takes the message as a string without CharSet, so it is UTF-8.
     using ProgressCallback = void (*)(float value, const char* message);
-    void SetProgressCallback(ProgressCallback callback) { progressCallback = callback; }
+    // A callback registered after progress was reported gets the last report at once.
+    void SetProgressCallback(ProgressCallback callback);
 
 private:
     Task() = default;
     std::thread thread;
     std::atomic<bool> cancelled{false};
-    std::atomic<ProgressCallback> progressCallback{nullptr};
+    std::mutex progressMutex;
+    ProgressCallback progressCallback = nullptr;
+    bool reported = false;
+    float lastValue = 0;
+    std::string lastMessage;
     uint32_t result = No_Error;
     bool joined = false;
 };

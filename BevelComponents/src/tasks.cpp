@@ -31,9 +31,23 @@ void Task::Stop()
 
 void Task::Progress(float value, const std::string& message)
 {
-    if (ProgressCallback callback = progressCallback)
+    std::lock_guard<std::mutex> lock(progressMutex);
+    reported = true;
+    lastValue = value;
+    lastMessage = message;
+    if (progressCallback)
     {
-        callback(value, message.c_str());
+        progressCallback(value, message.c_str());
+    }
+}
+
+void Task::SetProgressCallback(ProgressCallback callback)
+{
+    std::lock_guard<std::mutex> lock(progressMutex);
+    progressCallback = callback;
+    if (callback && reported)
+    {
+        callback(lastValue, lastMessage.c_str());
     }
 }
 
