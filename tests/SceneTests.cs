@@ -49,7 +49,7 @@ public class SceneTests : IDisposable
 
     /// <summary>
     /// A project folder as README describes it: two clouds (Front moved by +10 in x with point 1
-    /// cleaned and an image, Back hidden) and a textured triangle.
+    /// cleaned and an image, Back hidden) and a textured square of two triangles.
     /// </summary>
     private string WriteProject(string name = "project", int frontPoints = 4)
     {
@@ -57,9 +57,9 @@ public class SceneTests : IDisposable
         Directory.CreateDirectory(folder);
         File.WriteAllText(Path.Combine(folder, "front.ply"), Ply(frontPoints));
         File.WriteAllText(Path.Combine(folder, "back.ply"), Ply(3));
-        File.WriteAllText(Path.Combine(folder, "tri.ply"), "ply\nformat ascii 1.0\nelement vertex 3\nproperty float x\n" +
-            "property float y\nproperty float z\nproperty float s\nproperty float t\nelement face 1\n" +
-            "property list uchar int vertex_indices\nend_header\n0 0 0 0 0\n1 0 0 1 0\n0 1 0 0 1\n3 0 1 2\n");
+        File.WriteAllText(Path.Combine(folder, "tri.ply"), "ply\nformat ascii 1.0\nelement vertex 4\nproperty float x\n" +
+            "property float y\nproperty float z\nproperty float s\nproperty float t\nelement face 2\n" +
+            "property list uchar int vertex_indices\nend_header\n0 0 0 0 0\n1 0 0 1 0\n0 1 0 0 1\n1 1 0 1 1\n3 0 1 2\n3 1 3 2\n");
         using (var image = new Bitmap(8, 6, PixelFormat.Format24bppRgb))
         {
             using (var g = Graphics.FromImage(image)) g.Clear(Color.FromArgb(10, 20, 30));
@@ -109,6 +109,26 @@ public class SceneTests : IDisposable
         Assert.InRange(texture.GetPixel(4, 3).B, 25, 35);
         Assert.False(ProjectManager.Instance.HasArchivePath);
         Assert.False(ProjectManager.Instance.ProjectNeedSaving);
+    }
+
+    [Fact]
+    public void MeshUVsGivenPerFaceSplitSharedVertices()
+    {
+        Load(WriteProject());
+        Mesh mesh = SceneGraph.Instance.Meshes.Single();
+        // Vertex 1 gets u = 1 in the first face and u = 0.5 in the second.
+        mesh.UpdateUVs(new float[] { 0, 0, 1, 0, 0, 1, 0.5f, 0, 1, 1, 0, 1 });
+        Assert.Equal(5, mesh.VerticesCount);
+        var second = mesh.Faces[1];
+        Assert.Equal(new[] { 3, 4, 2 }, new[] { second.A.Index, second.B.Index, second.C.Index });
+        Assert.Equal(new[] { 1f, 0.5f }, new[] { mesh.Vertices[3].x, mesh.UVs[3].X });
+        using (var texture = new Bitmap(3, 2, PixelFormat.Format24bppRgb))
+        {
+            texture.SetPixel(2, 1, Color.Blue);
+            mesh.UpdateTexture(texture);
+        }
+        mesh.GetTexture(out Bitmap copy);
+        Assert.Equal(Color.Blue.ToArgb(), copy.GetPixel(2, 1).ToArgb());
     }
 
     [Fact]
