@@ -736,19 +736,16 @@ uint32_t ReadArchive(const fs::path& archive, const std::function<bool(const std
     return line == "end" ? No_Error : SceneGraph_Inconsistent_Data;
 }
 
+// Reads one file of the archive; bytes stays empty when the archive has no such file.
 uint32_t ReadArchiveFile(const fs::path& archive, const std::string& wanted, std::vector<uint8_t>& bytes)
 {
-    bool seen = false;
-    uint32_t result = ReadArchive(archive, [&](const std::string& name, std::vector<uint8_t>& data) {
-        if (name != wanted)
+    return ReadArchive(archive, [&](const std::string& name, std::vector<uint8_t>& data) {
+        if (name == wanted)
         {
-            return true;
+            bytes.swap(data);
         }
-        bytes.swap(data);
-        seen = true;
-        return false;
+        return name != wanted;
     });
-    return result != No_Error ? result : seen ? No_Error : SceneGraph_Inconsistent_Data;
 }
 
 // Makes the scene the project's, and deletes the scene and own temp folder that it replaces.
@@ -988,6 +985,12 @@ BEVEL_API uint32_t ProjectManager_ExtractThumbnailFromProjectFile(const char16_t
     {
         return result;
     }
+    // A project saved without a thumbnail gives a transparent one, as SceneGraph_GetThumbnail does.
+    if (bytes.empty())
+    {
+        std::memset(pixels, 0, static_cast<size_t>(ThumbnailWidth) * ThumbnailHeight * 4);
+        return No_Error;
+    }
     if (!DecodeThumbnail(cv::Mat(1, static_cast<int>(bytes.size()), CV_8U, bytes.data()), thumbnail))
     {
         return SceneGraph_Inconsistent_Data;
@@ -1001,6 +1004,10 @@ BEVEL_API uint32_t ProjectManager_ExtractProjectNameFromProjectFile(const char16
     fs::path archive = PathOf(filePath);
     std::vector<uint8_t> bytes;
     uint32_t result = ReadArchiveFile(archive, ProjectFile, bytes);
+    if (result == No_Error && bytes.empty())
+    {
+        result = SceneGraph_Inconsistent_Data;
+    }
     std::string found = archive.stem().string();
     std::istringstream text(std::string(bytes.begin(), bytes.end()));
     std::string line;
@@ -1020,15 +1027,20 @@ BEVEL_API uint32_t ProjectManager_ExtractProjectNameFromProjectFile(const char16
     return result;
 }
 
-// The project folders left in the temp root (by a session that ended without unloading), at
-// most length of them, as a SAFEARRAY of BSTR.
+// The project folders left in the temp root (by a session that ended without unloading), other
+// than the open project's, at most length of them, as a SAFEARRAY of BSTR.
 BEVEL_API uint32_t ProjectManager_GetTemporarySavedProjectsList(SafeArray** list, int32_t length)
 {
     std::vector<std::u16string> folders;
     std::error_code error;
+    fs::path open;
+    {
+        Lock lock(project.mutex);
+        open = project.folder;
+    }
     for (auto& entry : fs::directory_iterator(TempRoot(), error))
     {
-        if (static_cast<int32_t>(folders.size()) < length && fs::exists(entry.path() / ProjectFile))
+        if (static_cast<int32_t>(folders.size()) < length && entry.path() != open && fs::exists(entry.path() / ProjectFile))
         {
             folders.push_back(FromUtf8(entry.path().string()));
         }
