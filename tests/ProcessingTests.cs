@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using BrivaNix;
 using FENVOTRO.Util.Primitives;
@@ -242,16 +241,6 @@ public class ProcessingTests
             Assert.True(CommandManager.Instance.CanUndo);
             Assert.Equal(PointStatus.Default, Statuses(scene.PointClouds[0])[220]);
             Assert.Equal(PointStatus.Selected_Brush, Statuses(scene.PointClouds[0])[221]);
-
-            // Graphic hands notifications (Deletion too, on unload) to WPF's Dispatcher, which Mono
-            // lacks: the brush's handlers come off its clouds first.
-            var flags = BindingFlags.NonPublic | BindingFlags.Instance;
-            var handler = (EventHandler<ObservablePropertyEventArgs>)Delegate.CreateDelegate(typeof(EventHandler<ObservablePropertyEventArgs>),
-                brush, typeof(BrushSelector).GetMethod("PointCloudPropertyChanged", flags));
-            foreach (PointCloud cloud in (List<PointCloud>)typeof(BrushSelector).GetField("pointClouds", flags).GetValue(brush))
-            {
-                cloud.OnPropertyChanged -= handler;
-            }
         }
     }
 
