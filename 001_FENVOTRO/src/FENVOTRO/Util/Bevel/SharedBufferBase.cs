@@ -29,7 +29,7 @@ namespace FENVOTRO.Util.Bevel
         /// </summary>
         protected void AllocateInternal(int count)
         {
-            Release();
+            FreeMemory();
             long bytes = (long)Math.Max(count, 1) * sizeof(U);
             Handle = Marshal.AllocHGlobal((IntPtr)bytes);
             byte* p = (byte*)Handle.ToPointer();
@@ -47,9 +47,7 @@ namespace FENVOTRO.Util.Bevel
         {
             if (Handle == IntPtr.Zero || allocated < _data.Length)
             {
-                int count = Count;
                 AllocateInternal(_data.Length);
-                Count = count;
             }
             if (_data.Length > 0)
             {
@@ -62,6 +60,11 @@ namespace FENVOTRO.Util.Bevel
         }
 
         public virtual void Release()
+        {
+            FreeMemory();
+        }
+
+        private void FreeMemory()
         {
             if (Handle != IntPtr.Zero)
             {
