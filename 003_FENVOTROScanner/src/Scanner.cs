@@ -521,13 +521,12 @@ namespace FENVOTRO.Scanner
         }
 
         /// <summary>
-        /// Skips the first five characters and then reads the longest leading run of digits, '-'
-        /// and '.'. It returns NaN, not an exception, when that run doesn't parse. For keys longer
-        /// than five characters, the skipped part is the start of the key itself.
+        /// Skips the key up to its ':' and then reads the longest leading run of digits, '-'
+        /// and '.'. It returns NaN, not an exception, when that run doesn't parse.
         /// </summary>
         private float ParseFloatFromLine(string line)
         {
-            string newSubstr = line.Substring(5);
+            string newSubstr = line.Substring(line.IndexOf(':') + 1);
 
             int strEnd = newSubstr.Length;
             for (int i = 0; i < newSubstr.Length; i++)
