@@ -1,11 +1,12 @@
-// Stand-in for the scanner stand's firmware, the device that FENVOTRO.Scanner's Scanner.cs talks
+// Stand-in for the scanner stand's firmware, the device that Scanner.cs (FENVOTRO.Scanner) talks
 // to over a serial port. It answers the same line protocol on a pseudo-terminal and keeps the
-// stand's state: head height, bed angle (in motor degrees, as PSN commands give them), the lasers,
-// the calibration values that the set commands store, and its firmware version. Moves take time
-// (10 mm/s and 6 degrees/s, times --speed) and send T: (head) or B: (bed) progress lines, in
-// ten-thousandths of the move. Once a host has shaken hands, the stand says "ready" whenever it
-// has been quiet for 100 ms: the host's reader stops at 500 ms of silence. Each line received and the stand's state after it are printed on
-// standard output. SIGINT/SIGTERM end it and remove the --link symlink.
+// stand's state: head height (0 to 177.8 mm), bed angle (in motor degrees, as PSN commands give
+// them), the lasers (one at a time), the calibration values that the set commands store, and its
+// firmware version. Moves take time (10 mm/s and 6 degrees/s, times --speed) and send T: (head)
+// or B: (bed) progress lines in ten-thousandths of the move; EXIT and STOP end a move unanswered.
+// From the handshake on it says "ready" after 100 ms of quiet, as the host's reader gives up at
+// 500 ms of silence. Standard output shows the port, each line received ("< line") and the
+// stand's state after each change. SIGINT or SIGTERM end it and remove the --link symlink.
 //
 //   scanner-device [--link /dev/ttyUSB0] [--speed N] [--version X.Y.Z]
 #include <algorithm>
