@@ -204,8 +204,10 @@ namespace FENVOTRO.Scanner
         }
 
         /// <summary>
-        /// async void: an exception thrown here can't be awaited by the caller. Only IOException
-        /// ends the loop quietly; an exception from ProcessLine escapes.
+        /// async void: an exception thrown here can't be awaited by the caller. Only IOException,
+        /// and the ObjectDisposedException or TimeoutException that Mono's port raises once
+        /// Disconnect has closed it or the stand stays silent past ReadTimeout, end the loop
+        /// quietly; an exception from ProcessLine escapes.
         /// </summary>
         private async void ReadLines()
         {
@@ -228,7 +230,7 @@ namespace FENVOTRO.Scanner
                         this.ProcessLine(line);
                     }
                 }
-                catch (IOException e)
+                catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is TimeoutException)
                 {
                     Logger.LogAndReport(e, LogLevel.Warning);
                 }
