@@ -542,19 +542,9 @@ void ChangeTransform(Graphic* graphic, const std::function<void(Transform&)>& ch
 }
 }
 
-BEVEL_API void Graphic_SetTransformData(Graphic* graphic, const float* data)
-{
-    ChangeTransform(graphic, [data](Transform& t) { std::copy(data, data + 16, t.begin()); });
-}
-
 BEVEL_API void Graphic_Translate(Graphic* graphic, float x, float y, float z)
 {
     ChangeTransform(graphic, [=](Transform& t) { t[12] += x; t[13] += y; t[14] += z; });
-}
-
-BEVEL_API void Graphic_SetPosition(Graphic* graphic, float x, float y, float z)
-{
-    ChangeTransform(graphic, [=](Transform& t) { t[12] = x; t[13] = y; t[14] = z; });
 }
 
 BEVEL_API int32_t Graphic_IsAligned(Graphic* graphic)
