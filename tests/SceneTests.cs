@@ -190,6 +190,7 @@ public class SceneTests : IDisposable
     {
         Load(WriteProject("open"));
         SceneGraph open = SceneGraph.Instance;
+        open.GetPointCloud(1).Name = "Rear";
         string folder = Path.Combine(dir, "bad");
         Directory.CreateDirectory(folder);
         File.WriteAllText(Path.Combine(folder, "c.ply"), Ply(2));
@@ -216,6 +217,10 @@ public class SceneTests : IDisposable
         Assert.Equal(expected, result);
         Assert.Same(open, SceneGraph.Instance);
         Assert.Equal("Front", SceneGraph.Instance.GetPointCloud(0).Name);
+        // The open project's history is kept.
+        using (CommandResult undo = CommandManager.Instance.Undo())
+            Assert.Equal(BrivaNixCommandReturnCode.CommandChangeGraphicName, undo.Code);
+        Assert.Equal("Back", open.GetPointCloud(1).Name);
     }
 
     [Theory]
@@ -268,6 +273,24 @@ public class SceneTests : IDisposable
             Assert.Equal(BrivaNixCommandReturnCode.CommandChangeGraphicDelete, redo.Code);
         Assert.Equal(2, scene.PointClouds.Count);
         scene.ToConsole();
+    }
+
+    [Fact]
+    public void GraphicsAddedWithInvalidNamesTakeDefaultNamesAndTheProjectReopens()
+    {
+        string folder = WriteProject();
+        Load(folder);
+        SceneGraph scene = SceneGraph.Instance;
+        scene.AddPointCloud("x/y");
+        scene.AddPointCloud("");
+        scene.AddMesh("a:b");
+        scene.GetPointCloud(1).Name = "Rear";
+        Assert.Equal(BrivaNixErrorCode.No_Error, ProjectManager.Instance.SaveProject());
+
+        Load(folder);
+        Assert.Equal(new[] { "Front", "Rear", "PointCloud", "PointCloud 1" }, SceneGraph.Instance.PointClouds.Select(c => c.Name));
+        Assert.Equal(new[] { "Tri", "Mesh" }, SceneGraph.Instance.Meshes.Select(m => m.Name));
+        Assert.False(CommandManager.Instance.CanUndo); // a new project starts without history
     }
 
     [Theory]
@@ -379,7 +402,7 @@ public class SceneTests : IDisposable
             ObservableProperty.TransformMat, ObservableProperty.Deletion }, seen.OrderBy(p => p).ToArray());
         observer.Unsubscribe(all);
 
-        // Graphic.Observer hands changes to WPF's Dispatcher, which Mono lacks (DESIGN.md): Mono
+        // Graphic.Observer hands changes to WPF's Dispatcher, which Mono lacks: Mono
         // cannot compile it, and its MissingMethodException shows the notification reached it.
         PointCloud front = scene.GetPointCloud(0);
         EventHandler<ObservablePropertyEventArgs> handler = (s, e) => { };

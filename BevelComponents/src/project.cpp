@@ -749,6 +749,8 @@ uint32_t ReadArchiveFile(const fs::path& archive, const std::string& wanted, std
 }
 
 // Makes the scene the project's, and deletes the scene and own temp folder that it replaces.
+// Undo must not reach the graphics of a scene that is gone; delete commands free the graphics
+// they hold.
 void Open(SceneGraph* scene, const fs::path& folder, const fs::path& archive)
 {
     SceneGraph* old;
@@ -762,6 +764,7 @@ void Open(SceneGraph* scene, const fs::path& folder, const fs::path& archive)
         project.archive = archive;
         project.made = true;
     }
+    ClearCommands();
     delete old;
     std::error_code error;
     if (oldFolder != folder && IsOwnTempFolder(oldFolder))
@@ -1069,5 +1072,6 @@ BEVEL_API void SceneGraph_Delete(SceneGraph* scene)
             project.scene = nullptr;
         }
     }
+    ClearCommands();
     delete scene;
 }

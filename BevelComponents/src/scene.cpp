@@ -332,10 +332,9 @@ void PointCloud::UpdatePointStatus(const int32_t* indices, int count, PointStatu
 
 SceneGraph::~SceneGraph()
 {
-    // Undo must not reach the graphics of a scene that is gone; delete commands free the
-    // graphics they hold. The graphics go without notifying Deletion: their observers go with
-    // them, and a managed handler's late Unsubscribe finds none.
-    ClearCommands();
+    // The graphics go without notifying Deletion: their observers go with them, and a managed
+    // handler's late Unsubscribe finds none. Whoever replaces or deletes the open scene clears
+    // the commands first; a half-read scene has none.
     for (Graphic* graphic : clouds)
     {
         delete graphic;
@@ -352,7 +351,7 @@ PointCloud* SceneGraph::AddPointCloud(const std::u16string& name)
     cloud->scene = this;
     {
         Lock lock(mutex);
-        cloud->name = UniqueName(name);
+        cloud->name = UniqueName(IsNameValid(name) ? name : u"PointCloud");
         clouds.push_back(cloud);
     }
     MarkProjectChanged();
@@ -365,7 +364,7 @@ Mesh* SceneGraph::AddMesh(const std::u16string& name)
     mesh->scene = this;
     {
         Lock lock(mutex);
-        mesh->name = UniqueName(name);
+        mesh->name = UniqueName(IsNameValid(name) ? name : u"Mesh");
         meshes.push_back(mesh);
     }
     MarkProjectChanged();

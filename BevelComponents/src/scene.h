@@ -1,4 +1,4 @@
-// The scene's data model, shared by the scene, project, command and task code ([scene]) and by
+// The scene's data model, shared by the scene, project, command and task code and by
 // the processing code (cleaning, meshing, alignment, texturing). Enum values match the managed
 // enums of BrivaNix.
 #pragma once
