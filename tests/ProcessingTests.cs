@@ -244,6 +244,41 @@ public class ProcessingTests
         }
     }
 
+    /// <summary>0.1 units are about 14 pixels in the wide view and 22 in the tall one.</summary>
+    [Theory]
+    [InlineData(900, 600, 21)]
+    [InlineData(600, 900, 9)]
+    public void BrushSelectsThePointsUnderItInWideAndTallViews(int width, int height, int selected)
+    {
+        using (var project = new TestProject().Cloud(Plane().Select(p => new[] { p[0], p[1], 1, 0, 0, 1 })))
+        {
+            SceneGraph scene = project.Load();
+            var eye = new Vector3(0, 0, 6);
+            Matrix4 projection = Matrix4.CreatePerspectiveFieldOfView(MathHelper.PiOver4, width / (float)height, 0.1f, 100);
+            var brush = new BrushSelector { BrushMode = BrushMode.Add };
+            brush.BrushRadiusInPixel = 40;
+            brush.SelectAt(width / 2, height / 2, width, height, projection, Matrix4.LookAt(eye, Vector3.UnitZ, Vector3.UnitY), eye);
+            brush.StopSelection();
+            Assert.Equal(selected, scene.CountVisibleSelectedPoints());
+        }
+    }
+
+    [Fact]
+    public void BrushTakesPointsOnARoundedLattice()
+    {
+        // The grid starts at x = -3.05 in blocks 0.25 wide, so x = -0.05 is just below a block edge.
+        using (var project = new TestProject().Cloud(new[] { new[] { -2.05f, 1, 1, 0, 0, 1 }, new[] { -0.05f, 1, 1, 0, 0, 1 } }))
+        {
+            SceneGraph scene = project.Load();
+            var eye = new Vector3(-0.05f, 1, 6);
+            var brush = new BrushSelector { BrushMode = BrushMode.Add };
+            brush.SelectAt(400, 400, 800, 800, Matrix4.CreatePerspectiveFieldOfView(MathHelper.PiOver4, 1, 0.1f, 100),
+                Matrix4.LookAt(eye, new Vector3(-0.05f, 1, 1), Vector3.UnitY), eye);
+            brush.StopSelection();
+            Assert.Equal(1, scene.CountVisibleSelectedPoints());
+        }
+    }
+
     [Fact]
     public void MeshingMakesASurfaceOfTheVisiblePoints()
     {
@@ -482,5 +517,18 @@ public class ProcessingTests
         Assert.Equal(atB, at(30, 20));
         Assert.Equal("808080", at(12, 10));
         Assert.Equal("808080", at(0, 3));
+    }
+
+    [Fact]
+    public void LaserOverlayKeepsA24BitPictureAwayFromTheDots()
+    {
+        var image = new Bitmap(40, 30, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+        using (var g = Graphics.FromImage(image))
+        {
+            g.Clear(Color.Gray);
+        }
+        LaserVisualizer.DrawPoints(image, new[] { new Position2D(10, 10) }, Filled(Color.Red));
+        Assert.Equal(Color.Red.ToArgb(), image.GetPixel(10, 10).ToArgb());
+        Assert.Equal(Color.Gray.ToArgb(), image.GetPixel(30, 20).ToArgb());
     }
 }

@@ -397,9 +397,9 @@ namespace BrivaNix
             rayDirection -= _glCameraPosition;
             rayDirection.Normalize();
 
-            // For a standard perspective matrix, M11 = 1/tan(fovY/2), so this recovers the
+            // For a standard perspective matrix, M22 = 1/tan(fovY/2), so this recovers the
             // vertical field of view in radians.
-            float FOV = (float)Math.Atan(1 / _glPMatrix.M11) * 2;
+            float FOV = (float)Math.Atan(1 / _glPMatrix.M22) * 2;
             float dictance = CalculateDistance(screenH, MathHelper.RadiansToDegrees(FOV), 100);
             // CalculateDistance gives the world height that 100 pixels cover at distance 1, so
             // worldR is the brush radius in world units per unit of depth. With a 90° FOV and H =

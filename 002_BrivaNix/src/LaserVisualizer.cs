@@ -38,7 +38,7 @@ namespace BrivaNix
             var rect = new System.Drawing.Rectangle(0, 0, imageInOut.Width, imageInOut.Height);
             // All bitmaps are locked as 32bpp ARGB, so native code sees 4 bytes per pixel whatever
             // their stored format.
-            var imageDataInOut = imageInOut.LockBits(rect, ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+            var imageDataInOut = imageInOut.LockBits(rect, ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
             var imageDatal1 = imageLaserA.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
             BitmapData imageDatal2 = null;
             if (imageLaserB != null)

@@ -157,9 +157,9 @@ namespace BrivaNix
         {
             // Indices are clamped only from above; the padding keeps them from going negative, and
             // a point on the far edge lands in the last block.
-            int x = (int)System.Math.Floor((float)(point.X - left) / horizontalResolution);
-            int y = (int)System.Math.Floor((float)(point.Y - bottom) / verticalResolution);
-            int z = (int)System.Math.Floor((float)(point.Z - near) / depthResolution);
+            int x = (int)System.Math.Floor((point.X - left) / horizontalResolution);
+            int y = (int)System.Math.Floor((point.Y - bottom) / verticalResolution);
+            int z = (int)System.Math.Floor((point.Z - near) / depthResolution);
 
             x = System.Math.Min(blocks.Length - 1, x);
             y = System.Math.Min(blocks[x].Length - 1, y);
