@@ -70,14 +70,7 @@ public class ScannerTests : IDisposable
             if (echoes)
             {
                 // A device that echoes what it is sent, as a modem does.
-                var received = new StringBuilder();
-                var buffer = new byte[256];
-                while (!received.ToString().Contains("#POTS_3C|40\n") && Poll(master, 2000) != 0)
-                {
-                    received.Append(Encoding.ASCII.GetString(buffer, 0, read(master, buffer, (IntPtr)buffer.Length)));
-                }
-                byte[] echo = Encoding.ASCII.GetBytes(received.ToString());
-                write(master, echo, (IntPtr)echo.Length);
+                Write(master, ReadUntil(master, "#POTS_3C|40\n"));
             }
 
             Assert.False(await connecting);
@@ -104,6 +97,44 @@ public class ScannerTests : IDisposable
     }
 
     [Fact]
+    public void ReconnectingToTheSameStandSucceedsAtOnce()
+    {
+        string port = this.StartDevice("");
+        for (int i = 0; i < 3; i++)
+        {
+            Assert.True(Scanner.Shared.ConnectToPort(port));
+            this.StateAfter("laser_btm:off");
+            Thread.Sleep(300); // the read loop is left waiting for the stand's next line
+            Scanner.Shared.Disconnect();
+        }
+    }
+
+    [Fact]
+    public void CommandsWithTheirOwnCaseCompleteOnlyOnTheirOwnAnswer() => OnOneThread(async () =>
+    {
+        // The test answers as the stand, and answers ConnectToPort's Kill only once SetLaser waits.
+        int master = posix_openpt(2 | 256); // O_RDWR | O_NOCTTY
+        Assert.True(master >= 0 && grantpt(master) == 0 && unlockpt(master) == 0);
+        try
+        {
+            Task<bool> connecting = Task.Run(() => Scanner.Shared.ConnectToPort(Marshal.PtrToStringAnsi(ptsname(master))));
+            ReadUntil(master, "#POTS_3C|40\n");
+            Write(master, "04|C3_STOP#\n");
+            Assert.True(await connecting);
+            ReadUntil(master, "laser_btm:off\n");
+
+            await AnsweredOnlyBy(Scanner.Shared.SetLaser(LaserChoice.Top), master,
+                "received_cmd:EXIT\nreceived_cmdSTOP#\nreceived_cmd_ack:laser_btm:off\n", "received_cmd_ack:laser_top:on\n");
+            await AnsweredOnlyBy(Scanner.Shared.HomeHead(), master, "received_cmd_ack:head_move:set_ms:2.540\n", "received_cmd_ack:head_home:call\n");
+            await AnsweredOnlyBy(Scanner.Shared.ReadCalibration(), master, "SerialCam Version 2.0.0\n", "received_cmd_ack:get_cmd: Calibration\n");
+        }
+        finally
+        {
+            close(master);
+        }
+    });
+
+    [Fact]
     public void KillStopsTheStandAndDisconnectFaultsTheWaitingCommand() => OnOneThread(async () =>
     {
         await this.Connect();
@@ -125,6 +156,15 @@ public class ScannerTests : IDisposable
         await Assert.ThrowsAsync<InvalidOperationException>(() => Scanner.Shared.HomeHead());
         Scanner.Shared.Kill(); // logged, not thrown
     });
+
+    [Fact]
+    public void GetPositionAtHeightKeepsEveryWholeStep()
+    {
+        for (int k = 1; k <= 70; k++)
+        {
+            Assert.Equal(k * 2.54, Scanner.Shared.GetPositionAtHeight(k * 2.54f), 4);
+        }
+    }
 
     [Theory]
     [InlineData(10, 7.62)]
@@ -153,6 +193,16 @@ public class ScannerTests : IDisposable
         await Scanner.Shared.HomeHead();
         Assert.Equal(0, Scanner.Shared.HeadHeight);
         Assert.Equal("state head 0.000 bed 0.000 laser none", this.StateAfter("head_home:call"));
+
+        // Single steps from home climb a step each.
+        string state = null;
+        for (int i = 0; i < 12; i++)
+        {
+            await Scanner.Shared.MoveHead(Scanner.MinimumHeadMovementFactor);
+            state = this.StateAfter("head_move:set_ms:2.540");
+        }
+        Assert.Equal(30.48, Scanner.Shared.HeadHeight, 4);
+        Assert.Equal("state head 30.480 bed 0.000 laser none", state);
     });
 
     [Fact]
@@ -344,6 +394,35 @@ public class ScannerTests : IDisposable
         public readonly BlockingCollection<Tuple<SendOrPostCallback, object>> Queue = new BlockingCollection<Tuple<SendOrPostCallback, object>>();
 
         public override void Post(SendOrPostCallback d, object state) => this.Queue.Add(Tuple.Create(d, state));
+    }
+
+    /// <summary>
+    /// The other answer must leave the waiting command waiting; its own answer completes it.
+    /// </summary>
+    private static async Task AnsweredOnlyBy(Task command, int master, string other, string own)
+    {
+        Write(master, other);
+        await Task.Delay(100);
+        Assert.False(command.IsCompleted);
+        Write(master, own);
+        await command;
+    }
+
+    private static string ReadUntil(int master, string text)
+    {
+        var received = new StringBuilder();
+        var buffer = new byte[256];
+        while (!received.ToString().Contains(text) && Poll(master, 2000) != 0)
+        {
+            received.Append(Encoding.ASCII.GetString(buffer, 0, read(master, buffer, (IntPtr)buffer.Length)));
+        }
+        return received.ToString();
+    }
+
+    private static void Write(int master, string text)
+    {
+        byte[] bytes = Encoding.ASCII.GetBytes(text);
+        write(master, bytes, (IntPtr)bytes.Length);
     }
 
     private static double Head(string state) => double.Parse(state.Split(' ')[2], CultureInfo.InvariantCulture);

@@ -53,6 +53,7 @@ namespace FENVOTRO.Scanner
         private IProgress<float> progress;
         private SerialPort port;
         private TaskCompletionSource<bool> readinessSource;
+        private readonly ManualResetEventSlim readerStopped = new ManualResetEventSlim(true);
 
         public const int MovementCommandPrecision = 3;
 
@@ -185,6 +186,7 @@ namespace FENVOTRO.Scanner
                 // The reader loop is started only after the handshake, so the handshake's
                 // synchronous ReadLine doesn't compete with it for bytes. Kill then leaves the
                 // motors stopped and the lasers off.
+                this.readerStopped.Reset();
                 _ = Task.Run(() => this.ReadLines());
                 Kill();
                 return true;
@@ -225,7 +227,7 @@ namespace FENVOTRO.Scanner
                 string line;
                 try
                 {
-                    while ((line = await reader.ReadLineAsync()) != null)
+                    while (this.port != null && (line = await reader.ReadLineAsync()) != null)
                     {
                         this.ProcessLine(line);
                     }
@@ -238,6 +240,7 @@ namespace FENVOTRO.Scanner
             finally
             {
                 reader?.Dispose();
+                this.readerStopped.Set();
             }
         }
 
@@ -251,8 +254,13 @@ namespace FENVOTRO.Scanner
             {
                 this.port.ErrorReceived -= this.PortErrored;
             }
-            this.port?.Close();
+            // The read loop ends at the stand's next line or at the read timeout. Under Mono a
+            // read left pending by Close would take the next port's first bytes once that port
+            // reuses the file descriptor.
+            SerialPort closing = this.port;
             this.port = default;
+            this.readerStopped.Wait(BedRampUpMilliseconds);
+            closing?.Close();
             this.availCmds.Clear();
             this.readinessSource?.TrySetException(new DisconnectionException());
             Logger.Log("Disconnected.", LogLevel.Debug);
@@ -652,9 +660,8 @@ namespace FENVOTRO.Scanner
                 Vector3 v = p2 * depth;
                 v = v + leadScrewNormal * headHeight;
 
-                Vector3 normal = pointOnLaser - v;
-
-                normal = RotateWithBed(normal, bedPos);
+                // Both ends of the normal are turned, so the bed origin's shifts cancel.
+                Vector3 normal = RotateWithBed(pointOnLaser, bedPos) - RotateWithBed(v, bedPos);
                 v = RotateWithBed(v, bedPos);
 
                 // Points at or below the bed surface, or more than 130 units from the bed axis,
@@ -946,13 +953,14 @@ namespace FENVOTRO.Scanner
         }
 
         /// <summary>
-        /// Rounds the height down to a whole multiple of 2.54 mm and clamps it to between 2.54 and
-        /// HeadMax (177.8). For example, 10 gives 7.62, and 1 clamps up to 2.54.
+        /// Rounds the height down to a whole multiple of 2.54 mm, within a thousandth of a step, and
+        /// clamps it to between 2.54 and HeadMax (177.8). For example, 10 gives 7.62, and 1 clamps
+        /// up to 2.54.
         /// </summary>
         public float GetPositionAtHeight(float millimeters)
         {
             float nearestHeight =
-                FENVOTRO.Util.MathHelper.Clamp(((float)Math.Floor(millimeters / MinimumHeadMovementFactor)) * MinimumHeadMovementFactor,
+                FENVOTRO.Util.MathHelper.Clamp(((float)Math.Floor(millimeters / MinimumHeadMovementFactor + 0.001f)) * MinimumHeadMovementFactor,
                     MinimumHeadMovementFactor,
                     HeadMax);
 
@@ -996,8 +1004,8 @@ namespace FENVOTRO.Scanner
 
         /// <summary>
         /// Decides whether a received line answers a sent command. Both lines are upper-cased and
-        /// trimmed first, so the switch cases written in lower case never match. Any unrecognised
-        /// pair is reported and then accepted when the first characters agree.
+        /// trimmed first, as the cases are written. Any unrecognised pair is reported and then
+        /// accepted when the first characters agree.
         /// </summary>
         private bool LinesMatch(string a, string b)
         {
@@ -1013,7 +1021,7 @@ namespace FENVOTRO.Scanner
             {
                 return new Regex(@"^[\SLSruc|\SLS]{3}([D])").IsMatch(b) && a[0] == b[0];
             }
-            else if (new Regex(@"^laser_[a-z]{3}").IsMatch(a))
+            else if (new Regex(@"^LASER_[A-Z]{3}").IsMatch(a))
             {
                 return a == b;
             }
@@ -1021,17 +1029,17 @@ namespace FENVOTRO.Scanner
             {
                 switch (a)
                 {
-                    case "laser_btm:on":
+                    case "LASER_BTM:ON":
                         return a == b;
-                    case "laser_btm:off":
+                    case "LASER_BTM:OFF":
                         return a == b;
-                    case "laser_top:on":
+                    case "LASER_TOP:ON":
                         return a == b;
-                    case "head_home:call":
+                    case "HEAD_HOME:CALL":
                         return a == b;
-                    case "get_cmd: Calibration":
+                    case "GET_CMD: CALIBRATION":
                         return a == b;
-                    case "received_cmdSTOP\x00":
+                    case "RECEIVED_CMDSTOP\x00":
                         return a == new string(b.Reverse().ToArray());
                     case "EXIT":
                         return a == new string(b.Reverse().ToArray());

@@ -265,8 +265,15 @@ int main(int argc, char **argv)
         pollfd p = {s.fd, POLLIN, 0};
         if (poll(&p, 1, ProgressMs / 5) < 0) continue;
         if (p.revents & POLLHUP) {
-            // No host has the port open: drop what the last one left unread, and wait for one.
-            if (s.hostOnLine) tcflush(s.fd, TCOFLUSH);
+            // No host has the port open: drop what the last one left unread (flushing the master
+            // doesn't reach it; the slave side's input does), and wait for one.
+            if (s.hostOnLine) {
+                int slave = open(ptsname(s.fd), O_RDWR | O_NOCTTY | O_NONBLOCK);
+                if (slave >= 0) {
+                    tcflush(slave, TCIFLUSH);
+                    close(slave);
+                }
+            }
             s.hostOnLine = s.talking = false;
             s.input.clear();
             usleep(10000);
