@@ -61,11 +61,9 @@ public class ScannerTests : IDisposable
     [InlineData(true)]
     public void ConnectToPortRefusesAPortThatIsSilentOrAnswersWrongly(bool echoes) => OnOneThread(async () =>
     {
-        int master = posix_openpt(2 | 256); // O_RDWR | O_NOCTTY
-        Assert.True(master >= 0 && grantpt(master) == 0 && unlockpt(master) == 0);
+        int master = OpenPty(out string port);
         try
         {
-            string port = Marshal.PtrToStringAnsi(ptsname(master));
             Task<bool> connecting = Task.Run(() => Scanner.Shared.ConnectToPort(port));
             if (echoes)
             {
@@ -113,11 +111,10 @@ public class ScannerTests : IDisposable
     public void CommandsWithTheirOwnCaseCompleteOnlyOnTheirOwnAnswer() => OnOneThread(async () =>
     {
         // The test answers as the stand, and answers ConnectToPort's Kill only once SetLaser waits.
-        int master = posix_openpt(2 | 256); // O_RDWR | O_NOCTTY
-        Assert.True(master >= 0 && grantpt(master) == 0 && unlockpt(master) == 0);
+        int master = OpenPty(out string port);
         try
         {
-            Task<bool> connecting = Task.Run(() => Scanner.Shared.ConnectToPort(Marshal.PtrToStringAnsi(ptsname(master))));
+            Task<bool> connecting = Task.Run(() => Scanner.Shared.ConnectToPort(port));
             ReadUntil(master, "#POTS_3C|40\n");
             Write(master, "04|C3_STOP#\n");
             Assert.True(await connecting);
@@ -406,6 +403,17 @@ public class ScannerTests : IDisposable
         Assert.False(command.IsCompleted);
         Write(master, own);
         await command;
+    }
+
+    /// <summary>
+    /// A pseudo-terminal's master side, for the test to play a device on; port is its slave.
+    /// </summary>
+    private static int OpenPty(out string port)
+    {
+        int master = posix_openpt(2 | 256); // O_RDWR | O_NOCTTY
+        Assert.True(master >= 0 && grantpt(master) == 0 && unlockpt(master) == 0);
+        port = Marshal.PtrToStringAnsi(ptsname(master));
+        return master;
     }
 
     private static string ReadUntil(int master, string text)

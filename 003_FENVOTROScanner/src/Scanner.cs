@@ -206,10 +206,11 @@ namespace FENVOTRO.Scanner
         }
 
         /// <summary>
-        /// async void: an exception thrown here can't be awaited by the caller. Only IOException,
-        /// and the ObjectDisposedException or TimeoutException that Mono's port raises once
-        /// Disconnect has closed it or the stand stays silent past ReadTimeout, end the loop
-        /// quietly; an exception from ProcessLine escapes.
+        /// async void: an exception thrown here can't be awaited by the caller. The loop ends after
+        /// the line that follows Disconnect's clearing of the port. Only IOException, and the
+        /// ObjectDisposedException or TimeoutException that Mono's port raises once it is closed
+        /// or the stand stays silent past ReadTimeout, end it quietly; an exception from
+        /// ProcessLine escapes.
         /// </summary>
         private async void ReadLines()
         {
