@@ -75,6 +75,9 @@ namespace LorroVel
 
                 Vector3 bedOriginVector = new(origin[0], origin[1], origin[2]);
                 Vector3 bedNormalVector = new(normal[0], normal[1], normal[2]);
+                mem.Release();
+                bedOrigin.Release();
+                bedNormal.Release();
 
                 return new Plane(bedOriginVector, bedNormalVector);
             }

@@ -50,6 +50,9 @@ namespace LorroVel
             // These hold the laser plane even though the names say bed.
             Vector3 bedOriginVector = new(origin[0], origin[1], origin[2]);
             Vector3 bedNormalVector = new(normal[0], normal[1], normal[2]);
+            inputpoints.Release();
+            laserPlaneOrigin.Release();
+            laserPlaneNormal.Release();
 
             return new Plane(bedOriginVector, bedNormalVector);
 
@@ -94,6 +97,8 @@ namespace LorroVel
                     maskedImage[c1, c2] = (double)(msbytes[c1 * imageSize.Width + c2]);
                 }
             }
+            fh.Release();
+            ms.Release();
 
             return maskedImage;
         }

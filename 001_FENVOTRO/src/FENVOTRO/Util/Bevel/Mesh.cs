@@ -24,13 +24,13 @@ namespace FENVOTRO.Util.Bevel
             // UVs and texture ids come from the same face list, so all buffers index faces in the
             // same order.
             SharedBufferTriangle buffTri = new SharedBufferTriangle();
-            buffTri.Load(faces, false);
+            buffTri.Load(faces, flipFaces);
 
             SharedBufferPoint3D buffVert = new SharedBufferPoint3D();
             buffVert.Load(vertices);
 
             SharedBufferUVs buffUvs = new SharedBufferUVs();
-            buffUvs.Load(faces, false);
+            buffUvs.Load(faces, flipFaces);
 
             SharedBufferTextureId buffTexIds = new SharedBufferTextureId();
             buffTexIds.Load(faces);

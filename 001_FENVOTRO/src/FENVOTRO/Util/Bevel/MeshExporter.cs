@@ -20,6 +20,7 @@ namespace FENVOTRO.Util.Bevel
             // Folder and name are marshalled as ANSI strings. Texture names go over as a string
             // array together with its count.
             MeshExporter_ExportObj(handler, outputFolder, meshName, textureNames.ToArray(), textureNames.Count);
+            FENVOTRO.Util.Bevel.Mesh.Delete(handler);
         }
     }
 }
