@@ -200,9 +200,8 @@ namespace BrivaNix
         /// </summary>
         public void Pause()
         {
-            // Calling Pause twice overwrites _resumeMode with None, and Resume then restores None
-            // instead of the mode that was active before the first pause.
-            _resumeMode = BrushMode;
+            // A second Pause keeps the mode from before the first, for Resume to restore.
+            _resumeMode ??= BrushMode;
             BrushMode = BrushMode.None;
         }
 

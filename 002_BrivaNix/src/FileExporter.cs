@@ -111,7 +111,7 @@ namespace BrivaNix
                 // Checked after the scene conversion, so a cancel does not interrupt the
                 // conversion itself; it takes effect before any file is written.
                 cancellationToken.ThrowIfCancellationRequested();
-                AssimpContext exporter = new AssimpContext();
+                using AssimpContext exporter = new AssimpContext();
                 string extension;
                 bool exportTexture = true;
                 switch (type)
@@ -125,9 +125,8 @@ namespace BrivaNix
                     case ExportFileType.PLY:
                     case ExportFileType.STL:
                         extension = type.ToString().ToLowerInvariant();
-                        // The "a" suffix picks Assimp's ASCII variant, e.g. "stl" becomes "stla".
-                        // These formats take no texture file.
-                        extension += "a"; // ASCII
+                        // Assimp's ids "ply" and "stl" are the ASCII variants ("plyb" and "stlb"
+                        // the binary ones). These formats take no texture file.
                         exportTexture = false;
                         break;
                     case ExportFileType.DAE:
@@ -148,6 +147,7 @@ namespace BrivaNix
                     texture.Save(texturePath, System.Drawing.Imaging.ImageFormat.Jpeg);
                     cancellationToken.ThrowIfCancellationRequested();
                 }
+                texture?.Dispose();
 
                 return exporter.ExportFile(scene, filePath, extension, PostProcessSteps.JoinIdenticalVertices);
             });

@@ -151,9 +151,11 @@ namespace BrivaNix
             }
             remove
             {
+                EventHandler<ObservablePropertyEventArgs> before = _OnPropertyChanged;
                 _OnPropertyChanged -= value;
-                // Decrements even when the handler was not attached, so an unmatched remove can
-                // leave the count out of step with the actual handlers.
+                // Only a handler that was attached counts down.
+                if (_OnPropertyChanged == before)
+                    return;
                 numEventObservers--;
                 if(numEventObservers == 0)
                 {

@@ -191,6 +191,7 @@ namespace BrivaNix
                     // The file name ends in .bmp but the data is JPEG; ImageFile below points at
                     // the same name.
                     Bitmap.Save(texturingDir + "/" + k + ".bmp", ImageFormat.Jpeg);
+                    Bitmap.Dispose();
 
                     imageArray[k] = new fenvotro.TextureData
                     {
@@ -268,10 +269,8 @@ namespace BrivaNix
                     return BrivaNixErrorCode.MFTask_TaskCancelled;
                 }
 
-                // Each face takes three UV pairs, or six floats. The buffer is sized from the uvs
-                // count, so this only fits when there are at least three times as many uvs as
-                // faces. Example: 100 faces fill 600 floats, which needs 300 uvs.
-                float[] uv = new float[textureResult.uvs.Length * 2];
+                // Each face takes three UV pairs, or six floats, whether or not faces share uvs.
+                float[] uv = new float[textureResult.faces.Length * 6];
 
                 for (j = 0; j < textureResult.faces.Length; j++)
                 {
@@ -297,6 +296,7 @@ namespace BrivaNix
                 // The texture is flipped the same way as the input images so that it lines up with
                 // the UVs.
                 mesh.UpdateTexture(Bitmap2);
+                Bitmap2.Dispose();
 
                 // Clean up after ourselves and delete all files
                 DirectoryInfo directoryInfo = new DirectoryInfo(texturingDir);

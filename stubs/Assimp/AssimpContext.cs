@@ -1,6 +1,7 @@
 // Stand-in for AssimpNet's AssimpContext (the package is not served), written for this project:
 // ExportFile checks the scene, applies JoinIdenticalVertices to a copy of each exported mesh and
-// hands the result to the writer for the format id (obj, gltf2, plya, stla, collada).
+// hands the result to the writer for the format id (obj, gltf2, ply, stl, collada; ply and stl
+// are the ASCII variants).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,7 +14,7 @@ namespace Assimp
         JoinIdenticalVertices = 0x2,
     }
 
-    public class AssimpContext
+    public class AssimpContext : IDisposable
     {
         /// <summary>
         /// Writes the meshes of the scene's root node to filePath. Returns false for an unknown
@@ -29,8 +30,8 @@ namespace Assimp
             {
                 case "obj": write = ObjWriter.Write; break;
                 case "gltf2": write = GltfWriter.Write; break;
-                case "plya": write = PlyWriter.Write; break;
-                case "stla": write = StlWriter.Write; break;
+                case "ply": write = PlyWriter.Write; break;
+                case "stl": write = StlWriter.Write; break;
                 case "collada": write = ColladaWriter.Write; break;
                 default: return false;
             }
@@ -59,6 +60,13 @@ namespace Assimp
             {
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Holds nothing to release here.
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 }

@@ -1,5 +1,5 @@
 // Part of the stand-in for AssimpNet (the package is not served), written for this project: the
-// "plya" writer, an ASCII PLY with one vertex element (x y z, and s t when a mesh has UVs) and
+// "ply" writer, an ASCII PLY with one vertex element (x y z, and s t when a mesh has UVs) and
 // one face element holding vertex index lists. All exported meshes go into the same elements.
 using System.Collections.Generic;
 using System.IO;

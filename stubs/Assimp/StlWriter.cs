@@ -1,5 +1,5 @@
 // Part of the stand-in for AssimpNet (the package is not served), written for this project: the
-// "stla" writer, an ASCII STL with one solid named after the file, holding every triangle of the
+// "stl" writer, an ASCII STL with one solid named after the file, holding every triangle of the
 // exported meshes with the unit normal computed from its corners (0 0 0 for a degenerate one).
 using System;
 using System.Collections.Generic;
