@@ -27,6 +27,7 @@ public class CameraTests : IDisposable
         ["2022"] = Record("Win32USB Camera", "02710f30-2f3b-c009-ee51-8b55b4a803ba", "Logitech", "oem3.inf", "20220301"),
         ["other2022"] = Record("USB Composite Device", "02710f30-2f3b-c009-ee51-8b55b4a803ba", "Logitech", "oem3.inf", "20220301"),
         ["WebC169"] = Record("Win32USB Camera", "02710f30-2f3b-c009-ee51-8b55b4a803ba", "Logitech", "WebC169.inf", "20190101"),
+        ["unnamed"] = "ClassGuid=02710f30-2f3b-c009-ee51-8b55b4a803ba\nInfName=oem3.inf\n\nDeviceName=Win32USB Hub\n\n",
     };
 
     readonly Camera camera = Camera.Shared;
@@ -108,6 +109,7 @@ public class CameraTests : IDisposable
     [Theory]
     [InlineData(CameraDriver.Logitech2012, "2012")]
     [InlineData(CameraDriver.Logitech2022, "generic2015", "2022")]
+    [InlineData(CameraDriver.Logitech2022, "unnamed", "2022")]
     [InlineData(CameraDriver.WindowsUsb, "WebC169")]
     [InlineData(CameraDriver.Unknown, "other2022", "generic2015")]
     public void DriverIsTheFirstSelectedRecord(CameraDriver expected, params string[] names)

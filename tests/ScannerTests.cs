@@ -122,7 +122,7 @@ public class ScannerTests : IDisposable
 
             await AnsweredOnlyBy(Scanner.Shared.SetLaser(LaserChoice.Top), master,
                 "received_cmd:EXIT\nreceived_cmdSTOP#\nreceived_cmd_ack:laser_btm:off\n", "received_cmd_ack:laser_top:on\n");
-            await AnsweredOnlyBy(Scanner.Shared.HomeHead(), master, "received_cmd_ack:head_move:set_ms:2.540\n", "received_cmd_ack:head_home:call\n");
+            await AnsweredOnlyBy(Scanner.Shared.HomeHead(), master, "received_cmd_ack:head_move:set_ms:2.540\ngot_cmd: ok\n", "received_cmd_ack:head_home:call\n");
             await AnsweredOnlyBy(Scanner.Shared.ReadCalibration(), master, "SerialCam Version 2.0.0\n", "received_cmd_ack:get_cmd: Calibration\n");
         }
         finally
@@ -279,7 +279,7 @@ public class ScannerTests : IDisposable
         await this.Connect();
         await Assert.ThrowsAsync<ArgumentException>(() => Scanner.Shared.SaveCalibration(new Calibration()));
 
-        await Scanner.Shared.SaveCalibration(MakeCalibration(divisor));
+        await Scanner.Shared.SaveCalibration(MakeCalibration(divisor), new CancellationTokenSource(20000).Token);
         Calibration read = Scanner.Shared.Calibration;
         read.BedOrigin = read.BedNormal = read.LeadScrewNormal = Vector3.Zero;
         read.Laser1Origin = read.Laser1Normal = read.Laser2Origin = read.Laser2Normal = Vector3.Zero;
@@ -402,6 +402,7 @@ public class ScannerTests : IDisposable
         await Task.Delay(100);
         Assert.False(command.IsCompleted);
         Write(master, own);
+        Assert.Same(command, await Task.WhenAny(command, Task.Delay(5000)));
         await command;
     }
 

@@ -337,6 +337,7 @@ namespace FENVOTRO.Scanner
                     graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
                     graphics.DrawImage(c, 0, 0, size.Width, size.Height);
                 }
+                c.Dispose();
                 return bitmap;
             }
             catch

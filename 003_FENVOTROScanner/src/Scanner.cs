@@ -325,7 +325,7 @@ namespace FENVOTRO.Scanner
             }
             else if (line.StartsWith("got_cmd:"))
             {
-                string message = "received_cmd_ack: " + line.Substring(16).Trim();
+                string message = "received_cmd_ack: " + line.Substring(8).Trim();
                 this.receivedCMD?.Invoke(message);
                 return;
             }
@@ -831,8 +831,8 @@ namespace FENVOTRO.Scanner
 
         private async Task Send(string cmdName, Vector3 v, int strLength, CancellationToken ctok)
         {
-            await this.Send(cmdName + "PSN", v.X, strLength, ctok);
-            await this.Send(cmdName + "head_move:set_ms:", v.Y, strLength, ctok);
+            await this.Send(cmdName + "X", v.X, strLength, ctok);
+            await this.Send(cmdName + "Y", v.Y, strLength, ctok);
             await this.Send(cmdName + "Z", v.Z, strLength, ctok);
         }
 
@@ -987,7 +987,11 @@ namespace FENVOTRO.Scanner
             // While the command runs, progress lines update HeadHeight as a fraction of the trip.
             // Only one progress sink exists, shared with bed moves, which works because only one
             // command can be in flight at a time.
-            this.progress = new Progress<float>((p0) => this.HeadHeight = (startHeight + (p0 * deltaHeight)));
+            // A report that runs after the move has ended is dropped, so it can't undo the final
+            // height.
+            Progress<float> moveProgress = null;
+            moveProgress = new Progress<float>((p0) => { if (this.progress == moveProgress) this.HeadHeight = (startHeight + (p0 * deltaHeight)); });
+            this.progress = moveProgress;
 
             try
             {
@@ -1079,7 +1083,9 @@ namespace FENVOTRO.Scanner
             // runs.
             if (delta.Sign == this.backlashMitigated)
             {
-                this.progress = new Progress<float>((p0) => this.bedPosition = startAngle + (double)p0 * delta);
+                Progress<float> moveProgress = null;
+                moveProgress = new Progress<float>((p0) => { if (this.progress == moveProgress) this.bedPosition = startAngle + (double)p0 * delta; });
+                this.progress = moveProgress;
                 try
                 {
                     await this.SendMovement(delta, ctok);

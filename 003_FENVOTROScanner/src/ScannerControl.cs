@@ -125,16 +125,17 @@ namespace FENVOTRO.Scanner
         public static CameraDriver Driver()
         {
             string manufacturer, versionNumber;
-            ManagementObjectSearcher win = new ManagementObjectSearcher("SELECT * FROM Win32_PnPSignedDriver", "Select * from Win32_USBController");
+            using ManagementObjectSearcher win = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPSignedDriver");
+            using ManagementObjectCollection drivers = win.Get();
             // Query WMI for the device manager driver.inf file that is currently being used.
-            foreach (ManagementObject usb in win.Get())
+            foreach (ManagementObject usb in drivers)
             {
                 // Only records whose DeviceName contains "Win32USB" are examined; any other signed
-                // driver is skipped before its ClassGuid is read.
-                if (!usb["DeviceName"].ToString().Contains("Win32USB")) { continue; }
-                // A ClassGuid that fails to parse leaves Guid empty, and the record then matches
-                // neither branch below.
-                System.Guid.TryParse(usb["ClassGuid"].ToString(), out Guid Guid);
+                // driver, or one without a name, is skipped before its ClassGuid is read.
+                if (!System.Convert.ToString(usb["DeviceName"]).Contains("Win32USB")) { continue; }
+                // A ClassGuid that is missing or fails to parse leaves Guid empty, and the record
+                // then matches neither branch below.
+                System.Guid.TryParse(System.Convert.ToString(usb["ClassGuid"]), out Guid Guid);
                 //Examine Microsoft's generic driver
                 if(Guid.Equals(WinUSBGuid))
                 {

@@ -39,7 +39,7 @@ const std::pair<const char *, const char *> VectorNames[] = {
     {"BedOrigin", "bed_origin"}, {"BedNormal", "bed_normal"}, {"LeadScrewNormal", "lead_screw_normal"},
     {"PointLaserSource1", "laser_1_normal"}, {"PointLaserOrigin1", "laser_1_origin"},
     {"PointLaserSource2", "laser_2_normal"}, {"PointLaserOrigin2", "laser_2_origin"}};
-const std::pair<const char *, const char *> Axes[] = {{"PSN", "_x"}, {"head_move:set_ms:", "_y"}, {"Z", "_z"}};
+const std::pair<const char *, const char *> Axes[] = {{"X", "_x"}, {"Y", "_y"}, {"Z", "_z"}};
 // These are set as "<key><value>" and reported under the same key; the divisor as its code.
 const char *const CameraKeys[] = {
     "intrinsics_3_3_m11", "intrinsics_3_3_m22", "intrinsics_3_3_m13", "intrinsics_3_3_m23",
@@ -132,7 +132,7 @@ void StopMotors(Stand &s)
     s.waiting.clear();
 }
 
-// What follows "received_cmd_ack: " in a set command, e.g. "set_cmd: BedOriginPSN1.23456789" or
+// What follows "received_cmd_ack: " in a set command, e.g. "set_cmd: BedOriginX1.23456789" or
 // "intrinsics_3_3_m11600.000000". It answers whether the value was stored.
 bool StoreCalibrationValue(Stand &s, const std::string &setting)
 {

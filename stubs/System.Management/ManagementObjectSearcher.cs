@@ -1,11 +1,13 @@
 // Stand-in for System.Management (WMI is a Windows host, and Mono's assembly throws
-// NotImplementedException): the driver query that UsbDriverDetection runs. Get() returns the
-// driver records of the text file named by FENVOTRO_DRIVER_RECORDS, whatever the query: one
-// "Property=Value" line a property (DeviceName, ClassGuid, Manufacturer, InfName, VersionDate),
-// records parted by a blank line. No setting or no file gives no records.
+// NotImplementedException): the driver query that UsbDriverDetection runs. The one namespace is
+// root\cimv2 (any other scope throws), and its one class Win32_PnPSignedDriver: its records are
+// those of the text file named by FENVOTRO_DRIVER_RECORDS, one "Property=Value" line a property
+// (DeviceName, ClassGuid, Manufacturer, InfName, VersionDate; one not given is null), records
+// parted by a blank line. No setting, no file or another class gives no records.
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace System.Management
 {
@@ -15,7 +17,7 @@ namespace System.Management
 
         public object this[string propertyName]
         {
-            get => properties[propertyName];
+            get => properties.TryGetValue(propertyName, out object value) ? value : null;
             internal set => properties[propertyName] = value;
         }
     }
@@ -24,7 +26,14 @@ namespace System.Management
     {
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementException : SystemException
+    {
+        public ManagementException(string message) : base(message)
+        {
+        }
+    }
+
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> items;
 
@@ -34,19 +43,34 @@ namespace System.Management
         }
 
         public IEnumerator GetEnumerator() => items.GetEnumerator();
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
+        private readonly string scope;
+        private readonly string queryString;
+
         public ManagementObjectSearcher(string scope, string queryString)
         {
+            this.scope = scope;
+            this.queryString = queryString;
         }
 
         public ManagementObjectCollection Get()
         {
+            if (!Regex.IsMatch(scope, @"^(\\\\[^\\]+\\)?root\\cimv2$", RegexOptions.IgnoreCase))
+            {
+                throw new ManagementException("Invalid namespace");
+            }
+            string queriedClass = Regex.Match(queryString, @"^\s*SELECT\s+\*\s+FROM\s+(\w+)\s*$", RegexOptions.IgnoreCase).Groups[1].Value;
             var records = new List<ManagementObject>();
             string file = Environment.GetEnvironmentVariable("FENVOTRO_DRIVER_RECORDS");
-            if (string.IsNullOrEmpty(file) || !File.Exists(file))
+            if (!queriedClass.Equals("Win32_PnPSignedDriver", StringComparison.OrdinalIgnoreCase)
+                || string.IsNullOrEmpty(file) || !File.Exists(file))
             {
                 return new ManagementObjectCollection(records);
             }
@@ -67,6 +91,10 @@ namespace System.Management
                 record[line.Substring(0, equals).Trim()] = line.Substring(equals + 1).Trim();
             }
             return new ManagementObjectCollection(records);
+        }
+
+        public void Dispose()
+        {
         }
     }
 }
