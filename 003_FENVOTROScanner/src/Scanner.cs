@@ -987,11 +987,7 @@ namespace FENVOTRO.Scanner
             // While the command runs, progress lines update HeadHeight as a fraction of the trip.
             // Only one progress sink exists, shared with bed moves, which works because only one
             // command can be in flight at a time.
-            // A report that runs after the move has ended is dropped, so it can't undo the final
-            // height.
-            Progress<float> moveProgress = null;
-            moveProgress = new Progress<float>((p0) => { if (this.progress == moveProgress) this.HeadHeight = (startHeight + (p0 * deltaHeight)); });
-            this.progress = moveProgress;
+            this.progress = this.MoveProgress((p0) => this.HeadHeight = (startHeight + (p0 * deltaHeight)));
 
             try
             {
@@ -1005,6 +1001,17 @@ namespace FENVOTRO.Scanner
             {
                 this.progress = null;
             }
+        }
+
+        /// <summary>
+        /// The progress sink of one move. Reports are posted, so one can run after the move has
+        /// ended; it is dropped then, and can't undo the final position.
+        /// </summary>
+        private IProgress<float> MoveProgress(Action<float> report)
+        {
+            Progress<float> moveProgress = null;
+            moveProgress = new Progress<float>((p0) => { if (this.progress == moveProgress) report(p0); });
+            return moveProgress;
         }
 
         /// <summary>
@@ -1083,9 +1090,7 @@ namespace FENVOTRO.Scanner
             // runs.
             if (delta.Sign == this.backlashMitigated)
             {
-                Progress<float> moveProgress = null;
-                moveProgress = new Progress<float>((p0) => { if (this.progress == moveProgress) this.bedPosition = startAngle + (double)p0 * delta; });
-                this.progress = moveProgress;
+                this.progress = this.MoveProgress((p0) => this.bedPosition = startAngle + (double)p0 * delta);
                 try
                 {
                     await this.SendMovement(delta, ctok);
