@@ -144,12 +144,9 @@ namespace LorroVel
         //     same data as the more general overload.
         public static int findChessboardCorners(Bitmap frame, out CvPoint2D32f[] corners, out float[,] coords3D, bool detectOutisdeCorners)
         {
-            Position2D[] cs = null;
-            Point3D[] p3 = null;
-
             // This delegates to the Position2D overload and then converts its results into OpenCV
             // types.
-            int returnVal = findChessboardCorners(frame, out cs, out p3, detectOutisdeCorners);
+            int returnVal = findChessboardCorners(frame, out Position2D[] cs, out Point3D[] p3, detectOutisdeCorners);
 
             // Arrays are sized by the count found, so zero corners gives empty arrays.
             corners = new CvPoint2D32f[returnVal];

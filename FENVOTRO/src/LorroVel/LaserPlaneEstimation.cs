@@ -47,14 +47,13 @@ namespace LorroVel
             float* origin = (float*)laserPlaneOrigin.Handle.ToPointer();
             float* normal = (float*)laserPlaneNormal.Handle.ToPointer();
 
-            // These hold the laser plane even though the names say bed.
-            Vector3 bedOriginVector = new(origin[0], origin[1], origin[2]);
-            Vector3 bedNormalVector = new(normal[0], normal[1], normal[2]);
+            Vector3 originVector = new(origin[0], origin[1], origin[2]);
+            Vector3 normalVector = new(normal[0], normal[1], normal[2]);
             inputpoints.Release();
             laserPlaneOrigin.Release();
             laserPlaneNormal.Release();
 
-            return new Plane(bedOriginVector, bedNormalVector);
+            return new Plane(originVector, normalVector);
 
         }
 
@@ -94,7 +93,7 @@ namespace LorroVel
             {
                 for (int c2 = 0; c2 < imageSize.Width; c2++) 
                 {
-                    maskedImage[c1, c2] = (double)(msbytes[c1 * imageSize.Width + c2]);
+                    maskedImage[c1, c2] = msbytes[c1 * imageSize.Width + c2];
                 }
             }
             fh.Release();

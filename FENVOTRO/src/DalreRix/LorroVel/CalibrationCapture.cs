@@ -130,13 +130,9 @@ namespace DalreRix.LorroVel {
         /// </summary>
         public CvPoint3D32f CardNormal { 
             get {
-                float[] managedArray = null;
-                var temp = GetCardNormal(capture);
-                var tempsrc = new float[3];
-                managedArray = tempsrc;
-                System.Runtime.InteropServices.Marshal.Copy(temp, managedArray, 0, 3);
-                var ret = new CvPoint3D32f(managedArray[0], managedArray[1], managedArray[2]);
-                return ret;
+                var values = new float[3];
+                Marshal.Copy(GetCardNormal(capture), values, 0, 3);
+                return new CvPoint3D32f(values[0], values[1], values[2]);
             }
         }
 

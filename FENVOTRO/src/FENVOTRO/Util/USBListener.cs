@@ -113,25 +113,25 @@ namespace FENVOTRO.Util {
             protected override void OnSourceInitialized(EventArgs e) {
                 base.OnSourceInitialized(e);
 
-                var portHandle = new DevBroadcastHeader() {
+                var filter = new DevBroadcastHeader() {
                     DeviceType = DBT_DEVTYP_PORT,
                     Reserved = 0
                 };
                 // Size must hold the marshalled struct size, 12, or registration rejects the
                 // filter.
-                portHandle.Size = Marshal.SizeOf(portHandle);
+                filter.Size = Marshal.SizeOf(filter);
 
-                var pHandle = Marshal.AllocHGlobal(portHandle.Size);
-                Marshal.StructureToPtr(portHandle, pHandle, true);
+                var filterPtr = Marshal.AllocHGlobal(filter.Size);
+                Marshal.StructureToPtr(filter, filterPtr, true);
 
                 var hwnd = new WindowInteropHelper(this).Handle;
                 
                 // Flags 0 means hwnd is a window handle that receives the notifications as window
                 // messages.
-                deviceNotificationHandle = RegisterDeviceNotification(hwnd, pHandle, 0);
+                deviceNotificationHandle = RegisterDeviceNotification(hwnd, filterPtr, 0);
                 
                 // The filter is only read during the call, so it is freed right away.
-                Marshal.FreeHGlobal(pHandle);
+                Marshal.FreeHGlobal(filterPtr);
 
                 (PresentationSource.FromVisual(this) as HwndSource).AddHook(HandleWindowMessage);
             }

@@ -59,20 +59,20 @@ namespace FENVOTRO.Util.Bevel
                 int* texs = (int*)textureIdsPointer.ToPointer();
                 for (int i = 0; i < faceCount; i++)
                 {
-                    Triangle floor = new Triangle(faces[3 * i], faces[3 * i + 1], faces[3 * i + 2]);
+                    Triangle face = new Triangle(faces[3 * i], faces[3 * i + 1], faces[3 * i + 2]);
 
                     // A negative id marks an untextured face. Its UVs are skipped and TextureIndex
                     // keeps the Triangle default.
                     if (texs[i] >= 0)
                     {
                         // Narrowed to short, so ids above 32767 wrap.
-                        floor.TextureIndex = (short)texs[i];
-                        floor.A.UpdateUV(uvs[6 * i], uvs[6 * i + 1]);
-                        floor.B.UpdateUV(uvs[6 * i + 2], uvs[6 * i + 3]);
-                        floor.C.UpdateUV(uvs[6 * i + 4], uvs[6 * i + 5]);
+                        face.TextureIndex = (short)texs[i];
+                        face.A.UpdateUV(uvs[6 * i], uvs[6 * i + 1]);
+                        face.B.UpdateUV(uvs[6 * i + 2], uvs[6 * i + 3]);
+                        face.C.UpdateUV(uvs[6 * i + 4], uvs[6 * i + 5]);
                     }
 
-                    mesh.Add(floor);
+                    mesh.Add(face);
                 }
             }
         }

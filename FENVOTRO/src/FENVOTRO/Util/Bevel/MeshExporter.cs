@@ -15,12 +15,12 @@ namespace FENVOTRO.Util.Bevel
         {
             // A native mesh is built from the managed arrays first, and the export works only on
             // that handle.
-            var handler = FENVOTRO.Util.Bevel.Mesh.Load(vertices, faces, false);
+            var meshHandle = FENVOTRO.Util.Bevel.Mesh.Load(vertices, faces, false);
            
             // Folder and name are marshalled as ANSI strings. Texture names go over as a string
             // array together with its count.
-            MeshExporter_ExportObj(handler, outputFolder, meshName, textureNames.ToArray(), textureNames.Count);
-            FENVOTRO.Util.Bevel.Mesh.Delete(handler);
+            MeshExporter_ExportObj(meshHandle, outputFolder, meshName, textureNames.ToArray(), textureNames.Count);
+            FENVOTRO.Util.Bevel.Mesh.Delete(meshHandle);
         }
     }
 }

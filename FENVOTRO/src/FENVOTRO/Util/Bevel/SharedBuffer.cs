@@ -145,14 +145,14 @@ namespace FENVOTRO.Util.Bevel
             this._data[3] = (float)Intrinsics[1, 2];
 
             // Distortions needs at least eight elements, in k1, k2, p1, p2, k3, k4, k5, k6 order.
-            this._data[4] = (float)(double)((OpenCvSharp.CvArr)Distortions)[0];
-            this._data[5] = (float)(double)((OpenCvSharp.CvArr)Distortions)[1];
-            this._data[6] = (float)(double)((OpenCvSharp.CvArr)Distortions)[2];
-            this._data[7] = (float)(double)((OpenCvSharp.CvArr)Distortions)[3];
-            this._data[8] = (float)(double)((OpenCvSharp.CvArr)Distortions)[4];
-            this._data[9] = (float)(double)((OpenCvSharp.CvArr)Distortions)[5];
-            this._data[10] = (float)(double)((OpenCvSharp.CvArr)Distortions)[6];
-            this._data[11] = (float)(double)((OpenCvSharp.CvArr)Distortions)[7];
+            this._data[4] = (float)Distortions[0];
+            this._data[5] = (float)Distortions[1];
+            this._data[6] = (float)Distortions[2];
+            this._data[7] = (float)Distortions[3];
+            this._data[8] = (float)Distortions[4];
+            this._data[9] = (float)Distortions[5];
+            this._data[10] = (float)Distortions[6];
+            this._data[11] = (float)Distortions[7];
 
             // This describes one camera, so Count is 1 although twelve floats are loaded.
             Count = 1;
