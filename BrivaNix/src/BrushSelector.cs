@@ -404,9 +404,7 @@ namespace BrivaNix
             // worldR is the brush radius in world units per unit of depth. With a 90° FOV and H =
             // 1000, 100 px gives 0.2, so a 10 px brush gives 0.02.
             double worldR = brushRadius * dictance / 100;
-            var mouseRoomCoordinates = FindByPlaneAndSphere(_glCameraPosition, rayDirection, worldR, x, y, screenW, screenH);
-
-            return mouseRoomCoordinates;
+            return FindByPlaneAndSphere(_glCameraPosition, rayDirection, worldR, x, y, screenW, screenH);
         }
 
         private float GetDistanceByPlane(Vector3 rayStart, Vector3 rayDirection, Vector3 pos)
@@ -419,8 +417,7 @@ namespace BrivaNix
         {
             double d1 = Math.Tan(MathHelper.DegreesToRadians((float)(fieldOfView / 2)));
             double d2 = d1 * pixelSize * 2;
-            float d3 = (float)(d2 / height);
-            return d3;
+            return (float)(d2 / height);
         }
 
         /// <summary>
@@ -444,7 +441,7 @@ namespace BrivaNix
             {
                 // Half the block diagonal, used as a bounding-sphere margin so that blocks only
                 // touching the cone are kept.
-                double v2 = Math.Sqrt(voxels[pointcloudIndex].VerticalResolution * voxels[pointcloudIndex].VerticalResolution +
+                double blockRadius = Math.Sqrt(voxels[pointcloudIndex].VerticalResolution * voxels[pointcloudIndex].VerticalResolution +
                                                     voxels[pointcloudIndex].HorizontalResolution * voxels[pointcloudIndex].HorizontalResolution +
                                                     voxels[pointcloudIndex].DepthResolution * voxels[pointcloudIndex].DepthResolution) / 2;
                 var indexList = new List<int>();
@@ -454,7 +451,7 @@ namespace BrivaNix
                     Vector3 dirCrossP2O = Vector3.Cross(rayDirection, p2O);
                     // |dir × p2O| is the perpendicular distance from the block centre to the ray.
                     // The block is kept when, minus the margin, it lies within radius × |p2O|.
-                    if (dirCrossP2O.Length - v2 < p2O.Length * radius)
+                    if (dirCrossP2O.Length - blockRadius < p2O.Length * radius)
                     {
                         foreach (int index in block.PointIndicies)
                         {

@@ -13,7 +13,7 @@ namespace BrivaNix
         private float _heightTop = 0.0f;
         private float _heightBottom = 0.0f;
         private double _cylinderFaceAmount = 16.0d; //cnt of edges around the cylinder
-        Vector4 Color = new Vector4(new Vector4(0.8f, 0.8f, 0.0f, 1.0f));
+        Vector4 Color = new Vector4(0.8f, 0.8f, 0.0f, 1.0f);
 
         public Cylinder(float radius, float bottomHeight, float topHeight, bool visible) :
             base(visible)

@@ -103,7 +103,7 @@ namespace BrivaNix
                 throw new Exception("This function exports point clouds, not meshes.");
             }
 
-            FuncAsIMFTask taskToReturn = new FuncAsIMFTask(cancellationToken =>
+            FuncAsIMFTask exportTask = new FuncAsIMFTask(cancellationToken =>
             {
                 string sceneName = Path.GetFileNameWithoutExtension(filePath);
                 Scene scene = ConvertMFSceneGraphToAssimpSceneGraph(SceneGraph.Instance.Meshes.First(),
@@ -154,7 +154,7 @@ namespace BrivaNix
 
             // A zero error code counts as success; the Data entries on the exception carry the
             // type and path for whoever handles it.
-            bool success = taskToReturn.Join() == 0;
+            bool success = exportTask.Join() == 0;
 
             if (success)
                 return;

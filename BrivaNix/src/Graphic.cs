@@ -71,7 +71,7 @@ namespace BrivaNix
         private Guid observerGuid = Guid.Empty;
         private int numEventObservers = 0;
         private bool observerSubscribed = false;
-        private GraphicObserver.ObserverCallback graphicObserver;
+        private GraphicObserver.ObserverCallback observerCallback;
         private static Dispatcher dispatcher;
 
         internal Graphic(IntPtr _object): base(_object)
@@ -140,10 +140,10 @@ namespace BrivaNix
                     if(observerGuid == Guid.Empty)
                         observerGuid = Guid.NewGuid();
 
-                    graphicObserver = Observer;
+                    observerCallback = Observer;
 
-                    GraphicObserver UIThreadObserver = new GraphicObserver(Graphic_GetGraphicObserver(_object));
-                    UIThreadObserver.Subscribe(observerGuid, graphicObserver);
+                    GraphicObserver observer = new GraphicObserver(Graphic_GetGraphicObserver(_object));
+                    observer.Subscribe(observerGuid, observerCallback);
                     observerSubscribed = true;
                 }
                 _OnPropertyChanged += value;
@@ -161,8 +161,8 @@ namespace BrivaNix
                 {
                     if (observerSubscribed)
                     {
-                        GraphicObserver UIThreadObserver = new GraphicObserver(Graphic_GetGraphicObserver(_object));
-                        UIThreadObserver.Unsubscribe(observerGuid);
+                        GraphicObserver observer = new GraphicObserver(Graphic_GetGraphicObserver(_object));
+                        observer.Unsubscribe(observerGuid);
                         observerSubscribed = false;
                     }
                 }
@@ -179,8 +179,8 @@ namespace BrivaNix
             {
                 if (observerSubscribed)
                 {
-                    GraphicObserver UIThreadObserver = new GraphicObserver(Graphic_GetGraphicObserver(_object));
-                    UIThreadObserver.Unsubscribe(observerGuid);
+                    GraphicObserver observer = new GraphicObserver(Graphic_GetGraphicObserver(_object));
+                    observer.Unsubscribe(observerGuid);
                     observerSubscribed = false;
                 }
                 return;
@@ -206,8 +206,8 @@ namespace BrivaNix
                 // disposed wrapper.
                 if(observerSubscribed)
                 {
-                    GraphicObserver UIThreadObserver = new GraphicObserver(Graphic_GetGraphicObserver(_object));
-                    UIThreadObserver.Unsubscribe(observerGuid);
+                    GraphicObserver observer = new GraphicObserver(Graphic_GetGraphicObserver(_object));
+                    observer.Unsubscribe(observerGuid);
                     observerSubscribed = false;
                 }
                 disposedValue = true;

@@ -41,12 +41,12 @@ namespace BrivaNix
         /// </summary>
         public override bool Equals(object obj)
         {
-            SharedObject mg = obj as SharedObject;
+            SharedObject other = obj as SharedObject;
 
-            if (mg == null)
+            if (other == null)
                 return false;
 
-            return _object == mg._object;
+            return _object == other._object;
         }
     }
 }

@@ -178,20 +178,20 @@ namespace BrivaNix
 
                     // The raw buffer is copied straight into a 24-bit bitmap, so Image must hold
                     // at most Width*Height*3 bytes laid out in the bitmap's row stride.
-                    System.Drawing.Bitmap Bitmap = new System.Drawing.Bitmap(images[k].Width, images[k].Height, PixelFormat.Format24bppRgb);
-                    BitmapData bitmapData = Bitmap.LockBits(new Rectangle(0, 0, Bitmap.Width, Bitmap.Height), ImageLockMode.WriteOnly, Bitmap.PixelFormat);
+                    Bitmap bitmap = new Bitmap(images[k].Width, images[k].Height, PixelFormat.Format24bppRgb);
+                    BitmapData bitmapData = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.WriteOnly, bitmap.PixelFormat);
 
                     Marshal.Copy(images[k].Image, 0, bitmapData.Scan0, images[k].Image.Length);
 
-                    Bitmap.UnlockBits(bitmapData);
+                    bitmap.UnlockBits(bitmapData);
 
                     // The flip is applied before saving, so the blender reads images in this
                     // orientation; the blended texture gets the same flip below.
-                    Bitmap.RotateFlip(RotateFlipType.Rotate180FlipX);
+                    bitmap.RotateFlip(RotateFlipType.Rotate180FlipX);
                     // The file name ends in .bmp but the data is JPEG; ImageFile below points at
                     // the same name.
-                    Bitmap.Save(texturingDir + "/" + k + ".bmp", ImageFormat.Jpeg);
-                    Bitmap.Dispose();
+                    bitmap.Save(texturingDir + "/" + k + ".bmp", ImageFormat.Jpeg);
+                    bitmap.Dispose();
 
                     imageArray[k] = new fenvotro.TextureData
                     {
@@ -243,7 +243,6 @@ namespace BrivaNix
                 catch (Exception e)
                 {
                     Console.WriteLine(e.Message);
-                    textureResult = null;
 
                     // Clean up after ourselves
                     DirectoryInfo di = new DirectoryInfo(texturingDir);
@@ -285,18 +284,18 @@ namespace BrivaNix
 
                 mesh.UpdateUVs(uv);
 
-                Bitmap Bitmap2 = new Bitmap(textureResult.textureWidth, textureResult.textureHeight, PixelFormat.Format24bppRgb);
-                BitmapData bitmapData2 = Bitmap2.LockBits(new Rectangle(0, 0, Bitmap2.Width, Bitmap2.Height), ImageLockMode.WriteOnly, Bitmap2.PixelFormat);
+                Bitmap texture = new Bitmap(textureResult.textureWidth, textureResult.textureHeight, PixelFormat.Format24bppRgb);
+                BitmapData textureBitmapData = texture.LockBits(new Rectangle(0, 0, texture.Width, texture.Height), ImageLockMode.WriteOnly, texture.PixelFormat);
 
-                Marshal.Copy(textureResult.textureData, 0, bitmapData2.Scan0, textureResult.textureData.Length);
+                Marshal.Copy(textureResult.textureData, 0, textureBitmapData.Scan0, textureResult.textureData.Length);
 
-                Bitmap2.UnlockBits(bitmapData2);
+                texture.UnlockBits(textureBitmapData);
 
-                Bitmap2.RotateFlip(RotateFlipType.Rotate180FlipX);
+                texture.RotateFlip(RotateFlipType.Rotate180FlipX);
                 // The texture is flipped the same way as the input images so that it lines up with
                 // the UVs.
-                mesh.UpdateTexture(Bitmap2);
-                Bitmap2.Dispose();
+                mesh.UpdateTexture(texture);
+                texture.Dispose();
 
                 // Clean up after ourselves and delete all files
                 DirectoryInfo directoryInfo = new DirectoryInfo(texturingDir);
