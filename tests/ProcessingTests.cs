@@ -478,7 +478,7 @@ public class ProcessingTests
         }
         using (var project = new TestProject().Cloud(Plane()))
         {
-            SceneGraph scene = project.Load();
+            project.Load();
             Assert.Throws<Exception>(() => FileExporter.ExportMeshThreaded(null, ExportFileType.OBJ, Path.Combine(project.Folder, "a.obj")));
         }
     }

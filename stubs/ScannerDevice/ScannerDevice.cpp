@@ -197,9 +197,9 @@ void Handle(Stand &s, const std::string &line)
         Send(s, "SerialCam Version " + s.version);
     } else if (line == "get_cmd: Calibration") {
         char text[128];
-        for (const auto &value : s.calibration) {
-            snprintf(text, sizeof text, value.first == "bed_motor_divisor" ? "%s:%.0f" : "%s:%.9f",
-                     value.first.c_str(), value.second);
+        for (const auto &entry : s.calibration) {
+            snprintf(text, sizeof text, entry.first == "bed_motor_divisor" ? "%s:%.0f" : "%s:%.9f",
+                     entry.first.c_str(), entry.second);
             Send(s, text);
         }
         Send(s, "received_cmd_ack:" + line);
