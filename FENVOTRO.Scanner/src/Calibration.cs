@@ -299,53 +299,53 @@ namespace FENVOTRO.Scanner
             }
 
             Vector3 pos = CameraOrigin;
-            Vector3 rot = CameraNormal;
-            Vector3 rot2 = CameraUp;
+            Vector3 forward = CameraNormal;
+            Vector3 up = CameraUp;
 
             // The camera-frame vectors have Y and Z negated so they are expressed in the world
             // frame used here. The same flip is applied to the lead-screw normal, the bed normal
             // and the bed origin, so all three share one frame before they are combined.
-            Vector3 bedNormalRight = LeadScrewNormal;
-            bedNormalRight.Y *= -1;
-            bedNormalRight.Z *= -1;
+            Vector3 leadScrewNormalWorldCoords = LeadScrewNormal;
+            leadScrewNormalWorldCoords.Y *= -1;
+            leadScrewNormalWorldCoords.Z *= -1;
 
-            Vector3 bedRight = BedNormal;
-            bedRight.Y *= -1;
-            bedRight.Z *= -1;
+            Vector3 bedNormalWorldCoords = BedNormal;
+            bedNormalWorldCoords.Y *= -1;
+            bedNormalWorldCoords.Z *= -1;
 
             Vector3 bedOriginWorldCoords = BedOrigin;
             bedOriginWorldCoords.Y *= -1;
             bedOriginWorldCoords.Z *= -1;
 
             // The head is raised along the lead screw first, then the result is shifted so the bed
-            // origin becomes (0,0,0). Rotation about bedRight has to happen after that shift,
+            // origin becomes (0,0,0). Rotation about the bed normal has to happen after that shift,
             // because it turns points about the origin. With the steps reordered, the camera would
             // orbit the wrong centre.
-            pos += bedNormalRight * headHeight;
+            pos += leadScrewNormalWorldCoords * headHeight;
 
             pos -= bedOriginWorldCoords;
 
             // The camera position, forward vector and up vector are all turned by the same bed
             // angle. This keeps the three vectors consistent with each other.
-            Matrix4 bedRotMatrix = Matrix4.CreateFromAxisAngle( bedRight, (float)bedRotation.Radians );
+            Matrix4 bedRotMatrix = Matrix4.CreateFromAxisAngle( bedNormalWorldCoords, (float)bedRotation.Radians );
             pos = Vector3.TransformPosition( pos, bedRotMatrix );
 
-            rot = Vector3.TransformPosition( rot, bedRotMatrix );
-            rot2 = Vector3.TransformPosition( rot2, bedRotMatrix );
+            forward = Vector3.TransformPosition( forward, bedRotMatrix );
+            up = Vector3.TransformPosition( up, bedRotMatrix );
 
             // Acos expects a dot product within [-1, 1], and reads it as the cosine of the angle
-            // only when bedRight is unit length. If BedNormal is not normalized, the dot product
-            // can fall outside that range and the angle becomes NaN. If bedRight is parallel to Y,
+            // only when the bed normal is unit length. If BedNormal is not normalized, the dot product
+            // can fall outside that range and the angle becomes NaN. If the bed normal is parallel to Y,
             // the cross product is zero and the rotation axis is degenerate.
-            float angleToYAxis = (float)Math.Acos( Vector3.Dot( bedRight, Vector3.UnitY ) );
-            Matrix4 alignBedWithYAxes = Matrix4.CreateFromAxisAngle( Vector3.Cross( bedRight, Vector3.UnitY ), angleToYAxis );
+            float angleToYAxis = (float)Math.Acos( Vector3.Dot( bedNormalWorldCoords, Vector3.UnitY ) );
+            Matrix4 alignBedWithYAxes = Matrix4.CreateFromAxisAngle( Vector3.Cross( bedNormalWorldCoords, Vector3.UnitY ), angleToYAxis );
 
             // The bed axis is then rotated onto +Y, so every image shares a bed-aligned frame.
             pos = Vector3.TransformPosition( pos, alignBedWithYAxes );
-            rot = Vector3.TransformPosition( rot, alignBedWithYAxes );
-            rot2 = Vector3.TransformPosition( rot2, alignBedWithYAxes );
+            forward = Vector3.TransformPosition( forward, alignBedWithYAxes );
+            up = Vector3.TransformPosition( up, alignBedWithYAxes );
 
-            return new ImageWithCameraInfo( pixels, width, height, pos, rot, rot2, Fx, Fy, Cx, Cy, K1, K2, P1, P2, K3, K4, K5, K6 );
+            return new ImageWithCameraInfo( pixels, width, height, pos, forward, up, Fx, Fy, Cx, Cy, K1, K2, P1, P2, K3, K4, K5, K6 );
         }
     }
 }

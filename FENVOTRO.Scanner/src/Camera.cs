@@ -179,17 +179,14 @@ namespace FENVOTRO.Scanner
 
         public double FramesPerSecond()
         {
-            double fps = Fps();
-            return fps;
+            return Fps();
         }
 
         public bool ReadBuffer(byte[] image, Purpose purpose)
         {
             // The grab mode must be set before Read so the frame matches the purpose.
             Grab(GrabModeFor(purpose));
-            bool result = Read(image);
-
-            return result;
+            return Read(image);
         }
 
         public void SetExposure(int exposure)
@@ -211,12 +208,12 @@ namespace FENVOTRO.Scanner
         {
             return this.currentExposure;
         }
-        private int GrabModeFor(Purpose c)
+        private int GrabModeFor(Purpose purpose)
         {
             // Any purpose not listed below uses mode 0.
             int result = 0; // backup
 
-            switch (c)
+            switch (purpose)
             {
                 case Purpose.Calibration:
                     result = 3;
@@ -242,18 +239,18 @@ namespace FENVOTRO.Scanner
         }
 
         // Convert user friendly exp value (-9:=Fast, 0=Slow) to camera backend values
-        private int MapExposure(int c)
+        private int MapExposure(int exposure)
         {
             // Mapping exposure for most cameras
             if (cameraDriver != CameraDriver.Logitech2022)
             {
-                return c;
+                return exposure;
             }
 
             // Mapping for Logitech2022
-            switch (c)
+            switch (exposure)
             {
-                // Reverses the scale, so the result is -9 minus c. For example, -3 becomes -6 and
+                // Reverses the scale, so the result is -9 minus the exposure. For example, -3 becomes -6 and
                 // 0 becomes -9. Values outside -9 to 0 pass through unchanged.
                 case -9: { return 0; }
                 case -8: { return -1; }
@@ -266,7 +263,7 @@ namespace FENVOTRO.Scanner
                 case -1: { return -8; }
                 case 0: { return -9; }
 
-                default: { return c; }
+                default: { return exposure; }
             }
         }
 
@@ -325,7 +322,7 @@ namespace FENVOTRO.Scanner
             return bitmap;
         }
 
-        private Bitmap Resize(Bitmap c)
+        private Bitmap Resize(Bitmap source)
         {
             try
             {
@@ -335,9 +332,9 @@ namespace FENVOTRO.Scanner
                 using (Graphics graphics = Graphics.FromImage(bitmap))
                 {
                     graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                    graphics.DrawImage(c, 0, 0, size.Width, size.Height);
+                    graphics.DrawImage(source, 0, 0, size.Width, size.Height);
                 }
-                c.Dispose();
+                source.Dispose();
                 return bitmap;
             }
             catch
@@ -345,7 +342,7 @@ namespace FENVOTRO.Scanner
                 Console.WriteLine("Camera: Resizing error!");
                 // On failure the caller gets the full-size source bitmap, so callers must handle
                 // either size.
-                return c; // If conversion error: return whole image, not resized..
+                return source; // If conversion error: return whole image, not resized..
             }
         }
 

@@ -307,8 +307,6 @@ namespace FENVOTRO.Scanner
         /// </summary>
         private void ProcessLine(string line)
         {
-            float angle = 0;
-
             // This prefix is rewritten as an acknowledgement so the waiting command still
             // completes.
             if (line.StartsWith("kinect_backlash_handler:"))
@@ -336,8 +334,7 @@ namespace FENVOTRO.Scanner
                 // it.
                 try
                 {
-                    float newAngle = float.Parse(line.Substring(2), CultureInfo.InvariantCulture);
-                    angle = newAngle;
+                    float angle = float.Parse(line.Substring(2), CultureInfo.InvariantCulture);
                     this.progress?.Report(angle / 10000f);
                 }
                 catch (Exception e)
@@ -463,35 +460,35 @@ namespace FENVOTRO.Scanner
             }
             else if (line.StartsWith("distortion_5_1_m11"))
             {
-                this.Calibration.Distortion[0] = (CvScalar)ParseFloatFromLine(line);
+                this.Calibration.Distortion[0] = ParseFloatFromLine(line);
             }
             else if (line.StartsWith("distortion_5_1_m21"))
             {
-                this.Calibration.Distortion[1] = (CvScalar)ParseFloatFromLine(line);
+                this.Calibration.Distortion[1] = ParseFloatFromLine(line);
             }
             else if (line.StartsWith("distortion_5_1_m31"))
             {
-                this.Calibration.Distortion[2] = (CvScalar)ParseFloatFromLine(line);
+                this.Calibration.Distortion[2] = ParseFloatFromLine(line);
             }
             else if (line.StartsWith("distortion_5_1_m41"))
             {
-                this.Calibration.Distortion[3] = (CvScalar)ParseFloatFromLine(line);
+                this.Calibration.Distortion[3] = ParseFloatFromLine(line);
             }
             else if (line.StartsWith("distortion_5_1_m51"))
             {
-                this.Calibration.Distortion[4] = (CvScalar)ParseFloatFromLine(line);
+                this.Calibration.Distortion[4] = ParseFloatFromLine(line);
             }
             else if (line.StartsWith("distortion_8_1_m11"))
             {
-                this.Calibration.Distortion[5] = (CvScalar)ParseFloatFromLine(line);
+                this.Calibration.Distortion[5] = ParseFloatFromLine(line);
             }
             else if (line.StartsWith("distortion_8_1_m21"))
             {
-                this.Calibration.Distortion[6] = (CvScalar)ParseFloatFromLine(line);
+                this.Calibration.Distortion[6] = ParseFloatFromLine(line);
             }
             else if (line.StartsWith("distortion_8_1_m31"))
             {
-                this.Calibration.Distortion[7] = (CvScalar)ParseFloatFromLine(line);
+                this.Calibration.Distortion[7] = ParseFloatFromLine(line);
             }
             else if (line.StartsWith("bed_motor_divisor"))
             {
@@ -502,7 +499,7 @@ namespace FENVOTRO.Scanner
             }
             else if (line.StartsWith("AMRN:") && line.Length > 5)
             {
-                this.GUID = line.Substring(5).TrimEnd((char[])null);
+                this.GUID = line.Substring(5).TrimEnd();
             }
             else if (line.StartsWith("got_cmd:"))
             {
@@ -577,7 +574,7 @@ namespace FENVOTRO.Scanner
                 {
                     port.WriteLine("got_cmd: HandShake");
                     port.WriteLine("#POTS_3C|40");
-                    string response = port.ReadLine().TrimEnd((char[])null);
+                    string response = port.ReadLine().TrimEnd();
                     bool expected = response == new string("#POTS_3C|40".Reverse().ToArray());
                     if (!expected)
                     {
@@ -653,12 +650,12 @@ namespace FENVOTRO.Scanner
                 float x = (point.X - cx) / fx;
                 // The image Y axis points down, so it is negated, and the ray looks along -Z.
                 float y = (cy - point.Y) / fy;
-                Vector3 p2 = new Vector3(x, y, -1);
+                Vector3 ray = new Vector3(x, y, -1);
 
-                // Ray–plane intersection: the distance along p2 at which the point lies on the
+                // Ray–plane intersection: the distance along the ray at which the point lies on the
                 // laser plane. A ray parallel to the plane divides by zero.
-                float depth = Vector3.Dot(pointOnLaser, laserNormal) / Vector3.Dot(p2, laserNormal);
-                Vector3 v = p2 * depth;
+                float depth = Vector3.Dot(pointOnLaser, laserNormal) / Vector3.Dot(ray, laserNormal);
+                Vector3 v = ray * depth;
                 v = v + leadScrewNormal * headHeight;
 
                 // Both ends of the normal are turned, so the bed origin's shifts cancel.
@@ -747,9 +744,9 @@ namespace FENVOTRO.Scanner
             }
             catch (Exception e)
             {
-                e.Data.Add("in2dOrig", string.Join(", ", in2dOrig.Select(p0 => string.Format("{{X = {0}, Y = {1}}}", p0.X, p0.Y))));
+                e.Data.Add("in2dOrig", string.Join(", ", in2dOrig.Select(p => string.Format("{{X = {0}, Y = {1}}}", p.X, p.Y))));
                 Logger.LogAndReport(e, LogLevel.Warning);
-                return in2dOrig.Select(p0 => new Position2D(p0.X, p0.Y)).ToArray();
+                return in2dOrig.Select(p => new Position2D(p.X, p.Y)).ToArray();
             }
 
             for (int i = 0; i < out2dOrig.Length; i++)
@@ -844,8 +841,7 @@ namespace FENVOTRO.Scanner
         private Task Send(string cmdName, double x, int strLength, CancellationToken ctok)
         {
             string xS;
-            int truncatedSLength = Math.Truncate(x).ToString("f0", CultureInfo.InvariantCulture).Length;
-            int unfittedDecimalLength = truncatedSLength;
+            int unfittedDecimalLength = Math.Truncate(x).ToString("f0", CultureInfo.InvariantCulture).Length;
 
             if (unfittedDecimalLength >= strLength)
             {
@@ -960,12 +956,9 @@ namespace FENVOTRO.Scanner
         /// </summary>
         public float GetPositionAtHeight(float millimeters)
         {
-            float nearestHeight =
-                FENVOTRO.Util.MathHelper.Clamp(((float)Math.Floor(millimeters / MinimumHeadMovementFactor + 0.001f)) * MinimumHeadMovementFactor,
+            return FENVOTRO.Util.MathHelper.Clamp(((float)Math.Floor(millimeters / MinimumHeadMovementFactor + 0.001f)) * MinimumHeadMovementFactor,
                     MinimumHeadMovementFactor,
                     HeadMax);
-
-            return nearestHeight;
         }
 
         /// <summary>
@@ -987,7 +980,7 @@ namespace FENVOTRO.Scanner
             // While the command runs, progress lines update HeadHeight as a fraction of the trip.
             // Only one progress sink exists, shared with bed moves, which works because only one
             // command can be in flight at a time.
-            this.progress = this.MoveProgress((p0) => this.HeadHeight = (startHeight + (p0 * deltaHeight)));
+            this.progress = this.MoveProgress((fraction) => this.HeadHeight = (startHeight + (fraction * deltaHeight)));
 
             try
             {
@@ -1010,7 +1003,7 @@ namespace FENVOTRO.Scanner
         private IProgress<float> MoveProgress(Action<float> report)
         {
             Progress<float> moveProgress = null;
-            moveProgress = new Progress<float>((p0) => { if (this.progress == moveProgress) report(p0); });
+            moveProgress = new Progress<float>((fraction) => { if (this.progress == moveProgress) report(fraction); });
             return moveProgress;
         }
 
@@ -1086,11 +1079,11 @@ namespace FENVOTRO.Scanner
             Angle delta = Angle.FromDegrees(Math.Round(movement.Degrees, MovementCommandPrecision));
 
             // A move in the same direction as the last loaded direction goes straight. Progress
-            // lines (T:/B:) scale the fraction p0 from 0 to 1 into bedPosition while the move
+            // lines (T:/B:) scale the fraction from 0 to 1 into bedPosition while the move
             // runs.
             if (delta.Sign == this.backlashMitigated)
             {
-                this.progress = this.MoveProgress((p0) => this.bedPosition = startAngle + (double)p0 * delta);
+                this.progress = this.MoveProgress((fraction) => this.bedPosition = startAngle + fraction * delta);
                 try
                 {
                     await this.SendMovement(delta, ctok);
@@ -1104,7 +1097,7 @@ namespace FENVOTRO.Scanner
             {
                 int previousPolarity = this.backlashMitigated;
                 this.backlashMitigated = 0;
-                Angle compensation = (double)delta.Sign * BacklashCompensation;
+                Angle compensation = delta.Sign * BacklashCompensation;
                 await this.SendMovement(delta + compensation, ctok);
                 await this.SendMovement(-compensation, ctok);
                 this.backlashMitigated = previousPolarity;
@@ -1139,8 +1132,8 @@ namespace FENVOTRO.Scanner
         /// </summary>
         private Task SendMovement(Angle movement, CancellationToken ctok)
         {
-            double cooked = movement.Degrees / this.Calibration.BedMotorDivisor;
-            string str = cooked.ToString($"f{MovementCommandPrecision}", CultureInfo.InvariantCulture);
+            double motorDegrees = movement.Degrees / this.Calibration.BedMotorDivisor;
+            string str = motorDegrees.ToString($"f{MovementCommandPrecision}", CultureInfo.InvariantCulture);
             return this.SendCommand("PSN" + str, ctok);
         }
 

@@ -58,8 +58,7 @@ namespace FENVOTRO.Scanner
             }
             catch (SemaphoreFullException ex)
             {
-                LogLevel l = LogLevel.Error;
-                Logger.LogAndReport(ex, l);
+                Logger.LogAndReport(ex, LogLevel.Error);
             }
         }
 
@@ -124,9 +123,9 @@ namespace FENVOTRO.Scanner
         /// </summary>
         public static CameraDriver Driver()
         {
-            string manufacturer, versionNumber;
-            using ManagementObjectSearcher win = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPSignedDriver");
-            using ManagementObjectCollection drivers = win.Get();
+            string manufacturer, infName;
+            using ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPSignedDriver");
+            using ManagementObjectCollection drivers = searcher.Get();
             // Query WMI for the device manager driver.inf file that is currently being used.
             foreach (ManagementObject usb in drivers)
             {
@@ -135,54 +134,54 @@ namespace FENVOTRO.Scanner
                 if (!System.Convert.ToString(usb["DeviceName"]).Contains("Win32USB")) { continue; }
                 // A ClassGuid that is missing or fails to parse leaves Guid empty, and the record
                 // then matches neither branch below.
-                System.Guid.TryParse(System.Convert.ToString(usb["ClassGuid"]), out Guid Guid);
+                System.Guid.TryParse(System.Convert.ToString(usb["ClassGuid"]), out Guid classGuid);
                 //Examine Microsoft's generic driver
-                if(Guid.Equals(WinUSBGuid))
+                if(classGuid.Equals(WinUSBGuid))
                 {
                     manufacturer = usb["Manufacturer"].ToString();
-                    versionNumber=usb["InfName"].ToString();
+                    infName=usb["InfName"].ToString();
                     // VersionDate is read as a string whose first eight characters are yyyyMMdd,
                     // so "20220315…" gives 15 March 2022; only the year is used to choose a
                     // driver.
                     DateTime driverVersion = new DateTime(int.Parse(usb["VersionDate"].ToString().Substring(0,4)), int.Parse(usb["VersionDate"].ToString().Substring(4,2)), int.Parse(usb["VersionDate"].ToString().Substring(6,2)));
-                    if(versionNumber.Equals("oem3.inf"))
+                    if(infName.Equals("oem3.inf"))
                     {
                         if (manufacturer.Substring(0,3).Equals("oem") && driverVersion.Year == 2012)
                         {
-                            string msg = String.Format("\nDriver Selected: {0}, {1}, installed {2}.", versionNumber, manufacturer, driverVersion.ToShortDateString());
+                            string msg = String.Format("\nDriver Selected: {0}, {1}, installed {2}.", infName, manufacturer, driverVersion.ToShortDateString());
                             Logger.Log(msg);
                             return CameraDriver.Logitech2012;
                         }
                     }
-                    string msg2 = String.Format("\nDriver identified: {0}, {1}, installed {2}. Not selected", versionNumber, manufacturer, driverVersion.ToShortDateString());
+                    string msg2 = String.Format("\nDriver identified: {0}, {1}, installed {2}. Not selected", infName, manufacturer, driverVersion.ToShortDateString());
                     Logger.LogAndReport(msg2);
                     // A generic-driver record that is not chosen moves on to the next record
                     // instead of also being tested against the Logitech class.
                     continue;
                 }
                 //Examine the Logitech driver
-                if (Guid.Equals(RainStormGuid))
+                if (classGuid.Equals(RainStormGuid))
                 {
-                    versionNumber = usb["InfName"].ToString();
+                    infName = usb["InfName"].ToString();
                     manufacturer = usb["Manufacturer"].ToString();
                     // Parsed the same way as for the generic driver, so a shorter or non-numeric
                     // VersionDate throws here rather than skipping the record.
                     DateTime driverVersion = new DateTime(int.Parse(usb["VersionDate"].ToString().Substring(0,4)), int.Parse(usb["VersionDate"].ToString().Substring(4,2)), int.Parse(usb["VersionDate"].ToString().Substring(6,2)));
                     // All three checks must hold for the 2022 driver: the inf name, the exact
                     // manufacturer text and the year.
-                    if (versionNumber.Equals("oem3.inf") && manufacturer.Equals("Logitech") && driverVersion.Year == 2022) 
+                    if (infName.Equals("oem3.inf") && manufacturer.Equals("Logitech") && driverVersion.Year == 2022) 
                     {
-                        Logger.Log(String.Format("\nDriver Selected: {0}, {1}, installed {2}.", versionNumber, manufacturer, driverVersion.ToShortDateString()));
+                        Logger.Log(String.Format("\nDriver Selected: {0}, {1}, installed {2}.", infName, manufacturer, driverVersion.ToShortDateString()));
                         return CameraDriver.Logitech2022; 
                     }
                     // Under the same device class this inf name is chosen on its name alone,
                     // whatever the manufacturer or date.
-                    if (versionNumber.Equals("WebC169.inf")) 
+                    if (infName.Equals("WebC169.inf")) 
                     {
-                        Logger.Log(String.Format("\nDriver Selected: {0}, {1}, installed {2}.", versionNumber, manufacturer, driverVersion.ToShortDateString()));
+                        Logger.Log(String.Format("\nDriver Selected: {0}, {1}, installed {2}.", infName, manufacturer, driverVersion.ToShortDateString()));
                         return CameraDriver.WindowsUsb;
                     }
-                    Logger.LogAndReport(String.Format("\nDriver identified: {0}, {1}, installed {2}. Not selected", versionNumber, manufacturer, driverVersion.ToShortDateString()));
+                    Logger.LogAndReport(String.Format("\nDriver identified: {0}, {1}, installed {2}. Not selected", infName, manufacturer, driverVersion.ToShortDateString()));
 
                 }
             }
