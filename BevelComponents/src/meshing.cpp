@@ -42,7 +42,7 @@ struct Surface
     std::vector<std::array<int32_t, 3>> faces;
 };
 
-// Cuts the distances at zero; returns false when cancelled.
+// Cuts the distances at zero.
 class TetrahedraCutter
 {
 public:
@@ -198,8 +198,8 @@ bool BuildSurface(const std::vector<cv::Point3f>& positions, const std::vector<c
     {
         for (int c = 0; c < 8; ++c)
         {
-            int64_t side1 = grid.n + 1;
-            values.emplace(cell + (c & 1) * side1 * side1 + ((c >> 1) & 1) * side1 + ((c >> 2) & 1), NAN);
+            int64_t nodesPerSide = grid.n + 1;
+            values.emplace(cell + (c & 1) * nodesPerSide * nodesPerSide + ((c >> 1) & 1) * nodesPerSide + ((c >> 2) & 1), NAN);
         }
     }
     std::vector<int64_t> keys;
@@ -249,8 +249,8 @@ bool BuildSurface(const std::vector<cv::Point3f>& positions, const std::vector<c
         {
             return false;
         }
-        int64_t side1 = grid.n + 1;
-        cutter.CutCell(static_cast<int>(cell / (side1 * side1)), static_cast<int>((cell / side1) % side1), static_cast<int>(cell % side1));
+        int64_t nodesPerSide = grid.n + 1;
+        cutter.CutCell(static_cast<int>(cell / (nodesPerSide * nodesPerSide)), static_cast<int>((cell / nodesPerSide) % nodesPerSide), static_cast<int>(cell % nodesPerSide));
     }
     return !task.Cancelled();
 }

@@ -278,11 +278,11 @@ bool BlendTexture(const std::vector<cv::Point3f>& vertices, const std::vector<st
         for (int e = 0; e < 3; ++e)
         {
             int32_t a = faces[f][e], b = faces[f][(e + 1) % 3];
-            auto found = edges.emplace(std::make_pair(std::min(a, b), std::max(a, b)), std::make_pair(static_cast<int>(f), e));
-            if (!found.second)
+            auto inserted = edges.emplace(std::make_pair(std::min(a, b), std::max(a, b)), std::make_pair(static_cast<int>(f), e));
+            if (!inserted.second)
             {
-                neighbours[f][e] = found.first->second.first;
-                neighbours[found.first->second.first][found.first->second.second] = static_cast<int>(f);
+                neighbours[f][e] = inserted.first->second.first;
+                neighbours[inserted.first->second.first][inserted.first->second.second] = static_cast<int>(f);
             }
         }
     }
