@@ -642,6 +642,9 @@ namespace FENVOTRO.Scanner
             laserNormal.Y *= -1;
             laserNormal.Z *= -1;
 
+            // Both ends of each point's normal are turned, so the bed origin's shifts cancel; the
+            // laser's end is the same for every point.
+            Vector3 pointOnLaserOnBed = RotateWithBed(pointOnLaser, bedPos);
             Point3D[] triangulated = new Point3D[undistortedImagePoints.Length];
             for (int i = 0; i < undistortedImagePoints.Length; i++)
             {
@@ -658,9 +661,8 @@ namespace FENVOTRO.Scanner
                 Vector3 v = ray * depth;
                 v = v + leadScrewNormal * headHeight;
 
-                // Both ends of the normal are turned, so the bed origin's shifts cancel.
-                Vector3 normal = RotateWithBed(pointOnLaser, bedPos) - RotateWithBed(v, bedPos);
                 v = RotateWithBed(v, bedPos);
+                Vector3 normal = pointOnLaserOnBed - v;
 
                 // Points at or below the bed surface, or more than 130 units from the bed axis,
                 // are skipped.

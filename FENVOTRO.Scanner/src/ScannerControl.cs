@@ -132,7 +132,7 @@ namespace FENVOTRO.Scanner
                 // Only records whose DeviceName contains "Win32USB" are examined; any other signed
                 // driver, or one without a name, is skipped before its ClassGuid is read.
                 if (!System.Convert.ToString(usb["DeviceName"]).Contains("Win32USB")) { continue; }
-                // A ClassGuid that is missing or fails to parse leaves Guid empty, and the record
+                // A ClassGuid that is missing or fails to parse leaves classGuid empty, and the record
                 // then matches neither branch below.
                 System.Guid.TryParse(System.Convert.ToString(usb["ClassGuid"]), out Guid classGuid);
                 //Examine Microsoft's generic driver
